@@ -1,0 +1,138 @@
+using System.Linq;
+using RALRENOR.Backend.Database;
+using RALRENOR.Backend.Models;
+using Microsoft.EntityFrameworkCore;
+
+namespace RALRENOR.Backend.Utilities
+{
+    /// <summary>
+    /// Fills blank Exchange and PrimaryExchange fields on requests from rows of the InstDesc table.
+    /// </summary>
+    public class Exchange
+    {
+        /// <summary>
+        /// Shared across calls and replaced on each lookup, so concurrent addExchange calls can
+        /// overwrite each other's table.
+        /// </summary>
+        private static List<InstDesc> instDescs;
+        /// <summary>
+        /// Mutates the passed requests in place and returns the same list; the database is queried
+        /// only if at least one field is null or empty.
+        /// </summary>
+        public static List<FullRequest> addExchange(List<FullRequest> fullRequests, ApplicationDbContext dbcontext = null)
+        {
+            if (fullRequests.Where(s => s.Exchange == null || s.Exchange==""
+                                    || s.PrimaryExchange == "" || s.PrimaryExchange == null)
+                                    .Any())
+            {
+                if(dbcontext == null)
+                    dbcontext = new ApplicationDbContext();
+                // Must run before the loop because getExchange and getPrimaryExchange read
+                // instDescs.
+                fillInstDescs(fullRequests, dbcontext);
+                for (int i = 0; i < fullRequests.Count; i++)
+                {
+                    if (fullRequests[i].Exchange == null || fullRequests[i].Exchange == "")
+                    {
+                        fullRequests[i].Exchange = getExchange(fullRequests[i]);
+                    }
+                    if (fullRequests[i].PrimaryExchange == "" || fullRequests[i].PrimaryExchange == null)
+                    {
+                        fullRequests[i].PrimaryExchange = getPrimaryExchange(fullRequests[i]);
+                    }
+                }
+            }
+
+            return fullRequests;
+        }
+
+        private static void fillInstDescs(List<FullRequest> fullRequests, ApplicationDbContext dbcontext)
+        {
+            string instDescQuery = makeInstDescQuery(fullRequests);
+            instDescs = dbcontext.InstDesc.FromSqlRaw(instDescQuery).ToList();
+        }
+
+        /// <summary>
+        /// Builds one OR-joined query covering every non-option request with a blank Exchange; if
+        /// none qualify it selects the whole table.
+        /// </summary>
+        private static string makeInstDescQuery(List<FullRequest> fullRequests)
+        {
+            string query = "SELECT * FROM InstDesc";
+            // Options never need a table lookup because getExchange assigns their exchange from
+            // currency alone.
+            List<FullRequest> fullRequests1 = fullRequests.Where(s => s.SecType != "OPT" && (s.Exchange == null || s.Exchange == "")).ToList();
+            HashSet<string> hashSet = new HashSet<string>();
+            if (fullRequests1.Count > 0)
+            {
+                // Single quotes are doubled so tickers such as names with apostrophes stay inside
+                // the SQL literal.
+                query += " WHERE (Symbol = '" + IdentifierParse.getTickerFromIdentifier(fullRequests1[0].Identifier, fullRequests1[0].SecType).Replace("'", "''") + "' and Currency = '" + fullRequests1[0].Currency?.Replace("'", "''") + "') ";
+                hashSet.Add($"{fullRequests1[0].Identifier}-{fullRequests1[0].SecType}-{fullRequests1[0].Currency}");
+            }
+            for (int i = 1; i < fullRequests1.Count; i++)
+            {
+                // Identifier, type and currency form the key, so duplicate requests add only one
+                // condition.
+                if (hashSet.Add($"{fullRequests1[i].Identifier}-{fullRequests1[i].SecType}-{fullRequests1[i].Currency}"))
+                {
+                    query += " OR (Symbol = '"+ IdentifierParse.getTickerFromIdentifier(fullRequests1[i].Identifier, fullRequests1[i].SecType).Replace("'", "''") 
+                        +"' and Currency = '" + fullRequests1[i].Currency?.Replace("'", "''") + "') ";
+                }
+            }
+
+
+            return query;
+        }
+        /// <summary>
+        /// Defaults to SMART when no rule or table row applies.
+        /// </summary>
+        private static string getExchange(FullRequest fullRequest)
+        {
+            string exchange = "SMART";
+            if (fullRequest.SecType.ToUpper() == "OPT" && fullRequest.Currency.ToUpper() == "USD")
+            {
+                exchange = "SMART";
+                
+            }
+            else if (fullRequest.SecType.ToUpper() == "OPT" && fullRequest.Currency.ToUpper()=="CAD")
+            {
+                exchange = "CDE";
+            }
+            else if (fullRequest.SecType.ToUpper() == "CASH")
+            {
+                exchange = "IDEALPRO";
+            }
+            else
+            {
+                // The lookup matches on Symbol here, while the query filtered on the ticker parsed
+                // from Identifier.
+                InstDesc instDesc = instDescs.Where(s => s.Symbol == fullRequest.Symbol && s.Currency == fullRequest.Currency).FirstOrDefault();
+                if (instDesc != null) 
+                {
+                    exchange = instDesc.Exchange;
+                }
+            }
+            // Spaces are stripped from the stored value, so "NYSE ARCA" becomes "NYSEARCA".
+            exchange = exchange.Replace(" ","");
+            return exchange;
+        }
+        /// <summary>
+        /// Returns null when no row matches or the row has no primary exchange.
+        /// </summary>
+        private static string getPrimaryExchange(FullRequest fullRequest)
+        {
+            string primaryExchange = null;
+            InstDesc instDesc = instDescs.Where(s => s.Symbol == fullRequest.Symbol && s.Currency == fullRequest.Currency).FirstOrDefault();
+            if (instDesc != null)
+            {
+                primaryExchange = instDesc.PrimExchange;
+            }
+            if(primaryExchange != null)
+            {
+                primaryExchange = primaryExchange.Replace(" ", "");
+            }
+            return primaryExchange;
+        }
+    }
+}
