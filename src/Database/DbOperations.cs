@@ -1,9 +1,7 @@
 using Microsoft.Data.SqlClient;
 using RALRENOR.Backend.Utilities;
 using System.Transactions;
-using RALRENOR.Backend.Exceptions;
 using RALRENOR.Backend.Settings;
-using RALRENOR.Backend.Model;
 using RALRENOR.Backend.LogManager;
 using System.Dynamic;
 using RALRENOR.Backend.Models;

@@ -1,4 +1,3 @@
-using CSharpAPI.Data;
 using Microsoft.EntityFrameworkCore;
 using System.Collections.Generic;
 using System.Linq;

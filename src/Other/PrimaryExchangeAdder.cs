@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using RALRENOR.Backend.Database;
 using RALRENOR.Backend.Models;
-using RALRENOR.Backend.Repositories;
-using RALRENOR.Backend.Services;
 
 namespace RALRENOR.Backend.Other
 {

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Net.Http;
-using Windows.ApplicationModel.Core;
-using Windows.Globalization;
 using RALRENOR.Backend.LogManager;
 using RALRENOR.Backend.Models;
 

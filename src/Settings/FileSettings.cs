@@ -2,8 +2,6 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using RALRENOR.UI;
-using RALRENOR_Histo;
 using RALRENOR.Backend.Settings;
 using RALRENOR.Backend.LogManager;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using RALRENOR.Backend.Models;
-using Windows.Storage;
 
 namespace RALRENOR.Backend.Settings
 {

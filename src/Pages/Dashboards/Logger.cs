@@ -1,7 +1,6 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Documents;
 using System;
-using static RALRENOR.Backend.Pages.Dashboard;
 
 namespace RALRENOR.Backend.Pages.Dashboards
 {

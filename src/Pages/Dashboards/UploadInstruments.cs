@@ -1,5 +1,3 @@
-using CSharpAPI;
-using CSharpAPI.Data;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.UI.Xaml.Controls;
 using System;
@@ -15,7 +13,6 @@ using Windows.Storage.Pickers;
 using WinRT.Interop;
 using static System.Net.Mime.MediaTypeNames;
 using Application = Microsoft.UI.Xaml.Application;
-using Binding = CSharpAPI.Data.Binding;
 using File = System.IO.File;
 using Task = System.Threading.Tasks.Task;
 using Window = Microsoft.UI.Xaml.Window;
