@@ -7,16 +7,16 @@ namespace IBApi
     /// </summary>
     public class Contract
     {
-        public string Symbol { get; set; }
-        public string SecType { get; set; }
-        public string LastTradeDateOrContractMonth { get; set; }
+        public string? Symbol { get; set; }
+        public string? SecType { get; set; }
+        public string? LastTradeDateOrContractMonth { get; set; }
         public double Strike { get; set; }
-        public string Right { get; set; }
-        public string Multiplier { get; set; }
-        public string Exchange { get; set; }
-        public string PrimaryExch { get; set; }
-        public string Currency { get; set; }
-        public string TradingClass { get; set; }
+        public string? Right { get; set; }
+        public string? Multiplier { get; set; }
+        public string? Exchange { get; set; }
+        public string? PrimaryExch { get; set; }
+        public string? Currency { get; set; }
+        public string? TradingClass { get; set; }
         public bool IncludeExpired { get; set; }
     }
 
