@@ -219,8 +219,7 @@ namespace RALRENOR.Backend.DataIntegrity
         {
             var isWorkingDay = true;
             // A day is working only when it is not a holiday, not a Saturday and not a Sunday.
-            // isHoliday is true for any currency missing from the dictionary, so an unknown
-            // currency has no working days at all.
+            // A currency missing from the dictionary has no listed holidays.
             if (!(!isHoliday(currency, date) && (date.DayOfWeek != DayOfWeek.Saturday)) || date.DayOfWeek == DayOfWeek.Sunday)
             {
                 isWorkingDay = false;
@@ -230,10 +229,11 @@ namespace RALRENOR.Backend.DataIntegrity
 
         public static bool isHoliday(string currency, DateTime date)
         {
-            var isHoliday = true;
+            var isHoliday = false;
 
-            // Lookup is by exact currency key. Only the date part of the DateTime is compared, so
-            // any time of day on a listed date counts as a holiday.
+            // Lookup is by exact currency key, and a currency with no list has no holidays. Only the
+            // date part of the DateTime is compared, so any time of day on a listed date counts as a
+            // holiday.
             if (CurHolidaysDict.ContainsKey(currency))
             {
                 isHoliday = CurHolidaysDict[currency].Contains(DateOnly.FromDateTime(date));
@@ -386,9 +386,9 @@ namespace RALRENOR.Backend.DataIntegrity
 
                     dataHole = new DataHole(this.requestAndStatistic, originalRequestAndStatistic,
                         this.histoData, pulledFromDate, pulledToDate);
-                    // DataHole returns the request object that all the following steps work on.
-                    // Assigning it to the parameter updates the returned value, and the private
-                    // steps read it through this.requestAndStatistic.
+                    // DataHole returns the request object that the private steps read through
+                    // this.requestAndStatistic; handleNotSubscribed may swap that for the original,
+                    // so the result is taken from it once every step has run.
                     requestAndStatistic = dataHole.treat();
 
                     checkProgress();
@@ -397,6 +397,7 @@ namespace RALRENOR.Backend.DataIntegrity
                     treatLivePulling();
                     OptReachToday();
                     treatStepToDate();
+                    requestAndStatistic = this.requestAndStatistic;
                     // Stamps the account that served this pull, but only when every step above ran
                     // without throwing.
                     requestAndStatistic.TwsId = CurrentContract.TwsAccountId;
@@ -417,15 +418,14 @@ namespace RALRENOR.Backend.DataIntegrity
             // Any one of these marks the request complete. Either data came back without an error,
             // or the error text (compared in lower case) says no data or no such security exists.
             // It is also complete when ToDate lies after today, or when an option has stepped past
-            // today. StepToDate.Value is read only for "OPT" requests after the other checks fail,
-            // and a null StepToDate there throws into the retry loop.
+            // today; a request with no StepToDate has not stepped anywhere.
             if ((requestAndStatistic.DataPointperPull > 0 && requestAndStatistic.HasError == false)
                 || (requestAndStatistic.Error != null && requestAndStatistic.Error.ToLower().Contains("query returned no data"))
                 || (requestAndStatistic.Error != null && requestAndStatistic.Error.ToLower().Contains("no historical data"))
                 || (requestAndStatistic.Error != null && requestAndStatistic.Error.ToLower().Contains("no security"))
                 || (requestAndStatistic.Error != null && requestAndStatistic.Error.ToLower().Contains("is ambiguous"))
                 || (requestAndStatistic.ToDate.HasValue && requestAndStatistic.ToDate.Value > DateOnly.FromDateTime(DateTime.Today))
-                || (requestAndStatistic.StepToDate.Value > DateTime.Today && requestAndStatistic.SecType == "OPT")
+                || (requestAndStatistic.StepToDate > DateTime.Today && requestAndStatistic.SecType == "OPT")
                 )
             {
                 requestAndStatistic.Progress = 100;
@@ -551,7 +551,7 @@ namespace RALRENOR.Backend.DataIntegrity
 
         private void OptReachToday()
         {
-            if (requestAndStatistic.StepToDate.Value > DateTime.Today && requestAndStatistic.SecType == "OPT")
+            if (requestAndStatistic.StepToDate > DateTime.Today && requestAndStatistic.SecType == "OPT")
             {
                 requestAndStatistic.Progress = 100;
             }
