@@ -1,13 +1,36 @@
+using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using RALRENOR.Backend.Database;
 using RALRENOR.Backend.Models;
+using RALRENOR.Backend.Other;
 using RALRENOR.Backend.Settings;
+using RALRENOR.Backend.Utilities;
 using Xunit;
 
 namespace RALRENOR.Tests
 {
+    /// <summary>
+    /// The local SQLite database that the pull loop, the upload and the CSV export rest on, and the
+    /// rules that read and clean what goes into it.
+    /// </summary>
     public class LocalDatabaseTests
     {
+        static string newDatabaseFile() => Path.Combine(Path.GetTempPath(), $"ralrenor-{Guid.NewGuid():N}.db");
+
+        /// <summary>
+        /// Points the shared context at a new local file holding these InstDesc rows.
+        /// </summary>
+        static ApplicationDbContext localDatabaseWith(params InstDesc[] instDescs)
+        {
+            Setting.useLocalDb = true;
+            Credentials.dbConnectionString = newDatabaseFile();
+            var db = new ApplicationDbContext();
+            db.Database.EnsureCreated();
+            db.InstDesc.AddRange(instDescs);
+            db.SaveChanges();
+            return db;
+        }
+
         static HistoData bar(DateTime at, decimal close) => new HistoData
         {
             BarDateTime = at, Identifier = "AAPL", Cur = "USD", SecType = "STK", BarSize = "1 hour", DataType = "TRADES",
@@ -18,7 +41,7 @@ namespace RALRENOR.Tests
         public void SharedContextStoresRequestsAndBarsInTheLocalFileAndRefusesADuplicateBar()
         {
             Setting.useLocalDb = true;
-            Credentials.dbConnectionString = Path.Combine(Path.GetTempPath(), $"ralrenor-{Guid.NewGuid():N}.db");
+            Credentials.dbConnectionString = newDatabaseFile();
             int requestId;
             using (var db = new ApplicationDbContext())
             {
@@ -49,6 +72,95 @@ namespace RALRENOR.Tests
                 db.HistoData.Add(bar(new DateTime(2024, 1, 2, 10, 0, 0), 99m));
                 Assert.Throws<DbUpdateException>(() => db.SaveChanges());
             }
+        }
+
+        [Fact]
+        public void TheLocalContextWritesDatesAndTimesAsTextAndReadsThemBack()
+        {
+            Setting.localDbAddress = newDatabaseFile();
+            using (var db = new ApplicationDbContextLocal())
+            {
+                db.Database.EnsureCreated();
+                db.RequestAndStatistics.Add(new RequestAndStatistics
+                {
+                    Identifier = "AAPL", FromDate = new DateOnly(2024, 1, 2), ToDate = new DateOnly(2024, 1, 31),
+                    LTD = new DateOnly(2024, 12, 20), StartTime = new TimeOnly(9, 30, 15), EndTime = new TimeOnly(16, 0, 0)
+                });
+                db.SaveChanges();
+            }
+
+            using (var connection = new SqliteConnection($"Data Source={Setting.localDbAddress}"))
+            {
+                connection.Open();
+                var command = connection.CreateCommand();
+                command.CommandText = "SELECT FromDate, ToDate, LTD, StartTime, EndTime FROM RequestAndStatistics";
+                using var reader = command.ExecuteReader();
+                reader.Read();
+                Assert.Equal(new[] { "2024-01-02 00:00:00", "2024-01-31", "2024-12-20", "09:30:15", "16:00:00" },
+                    Enumerable.Range(0, 5).Select(reader.GetString));
+            }
+            using (var db = new ApplicationDbContextLocal())
+            {
+                var request = db.RequestAndStatistics.Single();
+                Assert.Equal((new DateOnly(2024, 1, 2), new DateOnly(2024, 1, 31), new DateOnly(2024, 12, 20)), (request.FromDate, request.ToDate, request.LTD));
+                Assert.Equal((new TimeOnly(9, 30, 15), new TimeOnly(16, 0, 0)), (request.StartTime, request.EndTime));
+            }
+        }
+
+        [Fact]
+        public void DuplicateBarsAreDroppedAndIdsClearedBeforeSaving()
+        {
+            var at = new DateTime(2024, 1, 2, 10, 0, 0);
+            var first = bar(at, 101m);
+            first.ID = 5;
+            var sameKey = bar(at, 99m);
+            sameKey.ID = 6;
+            var otherBarSize = bar(at, 98m);
+            otherBarSize.ID = 7;
+            otherBarSize.BarSize = "1 day";
+
+            var cleaned = new HistoDataDuplicateId().clearHistoDataForDbIntegrity(new List<HistoData> { first, sameKey, null, otherBarSize }, (object)null);
+
+            Assert.Equal(new[] { (101m, "1 hour"), (98m, "1 day") }, cleaned.Select(s => (s.Close.Value, s.BarSize)));
+            Assert.All(cleaned, s => Assert.Null(s.ID));
+        }
+
+        [Fact]
+        public void PrimaryExchangeAdderTakesThePrimaryExchangeOfTheMatchingSymbolAndCurrency()
+        {
+            using var db = localDatabaseWith(
+                new InstDesc { ConId = 1, Symbol = "SHOP", Currency = "CAD", PrimExchange = "TSE" },
+                new InstDesc { ConId = 2, Symbol = "SHOP", Currency = "USD", PrimExchange = "NYSE" });
+            var requests = new List<RequestAndStatistics>
+            {
+                new RequestAndStatistics { Symbol = "SHOP", Currency = "USD" },
+                new RequestAndStatistics { Symbol = "SHOP", Currency = "CAD" },
+                new RequestAndStatistics { Symbol = "XYZ", Currency = "USD", PrimaryExchange = "ARCA" }
+            };
+
+            var result = new PrimaryExchangeAdder(db, requests).addPrimaryExchange();
+
+            Assert.Equal(new[] { "NYSE", "TSE", null }, result.Select(s => s.PrimaryExchange));
+        }
+
+        [Fact]
+        public void ExchangeFillsOnlyBlankExchangesByTypeCurrencyOrTheInstDescTable()
+        {
+            using var db = localDatabaseWith(new InstDesc { ConId = 1, Symbol = "BRK B", Currency = "USD", Exchange = "NYSE ARCA", PrimExchange = "NYSE" });
+            var requests = new List<FullRequest>
+            {
+                new FullRequest { Identifier = "AAPL Mar15'24 150 Call", Symbol = "AAPL", SecType = "OPT", Currency = "USD" },
+                new FullRequest { Identifier = "SHOP Mar15'24 90 Put", Symbol = "SHOP", SecType = "OPT", Currency = "CAD" },
+                new FullRequest { Identifier = "EUR.USD", Symbol = "EUR", SecType = "CASH", Currency = "USD" },
+                new FullRequest { Identifier = "BRK B", Symbol = "BRK B", SecType = "STK", Currency = "USD" },
+                new FullRequest { Identifier = "BRK B", Symbol = "BRK B", SecType = "STK", Currency = "USD", Exchange = "ISLAND" },
+                new FullRequest { Identifier = "XYZ", Symbol = "XYZ", SecType = "STK", Currency = "USD" }
+            };
+
+            var result = Exchange.addExchange(requests, db);
+
+            Assert.Equal(new[] { "SMART", "CDE", "IDEALPRO", "NYSEARCA", "ISLAND", "SMART" }, result.Select(s => s.Exchange));
+            Assert.Equal(new[] { null, null, null, "NYSE", "NYSE", null }, result.Select(s => s.PrimaryExchange));
         }
     }
 }
