@@ -221,9 +221,35 @@ namespace RALRENOR.Backend.Database
 
 
 
+        /// <summary>
+        /// Pulls InstDesc from the remote database, then fills the blank Exchange and
+        /// PrimaryExchange of the local requests from it and saves them.
+        /// </summary>
         public bool preprocessRequests()
         {
             bool result = false;
+            if (!Setting.useLocalDb)
+            {
+                dashboard.addLog("Preprocessing works on the local database only");
+                return result;
+            }
+            try
+            {
+                pullInsdescFromRemote();
+                using (var dbContext = new ApplicationDbContext())
+                {
+                    List<FullRequest> requests = dbContext.RequestAndStatistics.ToList<FullRequest>();
+                    Exchange.addExchange(requests, dbContext);
+                    dbContext.SaveChanges();
+                    dashboard.addLog($"Exchanges of {requests.Count} requests preprocessed");
+                }
+                result = true;
+            }
+            catch (Exception ex)
+            {
+                MsgLogger.WriteLine(ex.Message);
+                dashboard.addLog("Preprocessing requests failed");
+            }
             return result;
         }
     }

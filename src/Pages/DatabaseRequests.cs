@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using RALRENOR.ApiCallers;
 using RALRENOR.Backend.Database;
 using RALRENOR.Backend.LogManager;
 using RALRENOR.Backend.Models;

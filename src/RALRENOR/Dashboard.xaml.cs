@@ -267,6 +267,15 @@ namespace RALRENOR
         }
 
         /// <summary>
+        /// Puts the option requests back in the queue, with the window's database context.
+        /// </summary>
+        private void resetOptsClick(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+        {
+            resetOpt = new ResetOpts(this, dbContext);
+            resetOpt.reset();
+        }
+
+        /// <summary>
         /// runStatus is shared with the fetch loops as "r" for running, "p" for paused and "s" for
         /// stopped.
         /// </summary>

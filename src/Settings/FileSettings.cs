@@ -127,6 +127,9 @@ namespace RALRENOR.Backend.Settings
 
         void loadSettings(FileSettings settings)
         {
+            // Setting takes the loaded values first, the remote database ones included, since
+            // ticking chbUseLocalDb below already saves the settings.
+            settings.updateSettings(settings);
             dashboard.chbUseLocalDb.IsChecked = settings.useLocalDb;
             Setting.useLocalDb = settings.useLocalDb;
             dashboard.txbHost.Text = settings.hostTws;
@@ -137,9 +140,9 @@ namespace RALRENOR.Backend.Settings
             dashboard.txbSecType.Text = list2String(settings.secTypes);
             dashboard.cbxItemNoDg.SelectedItem = settings.maxNoOfRowsInDataGrid;
             dashboard.chbAutoChoke.IsChecked =settings.autoChoke;
-            dashboard.nbxChokeStepSize.Value = (settings.chokeStepSize/1000);
-            dashboard.nbxMinChoke.Value = (settings.chokeMinSize/1000);
-            dashboard.nbxFixedChokeSize.Value =   (settings.choke/1000);
+            dashboard.nbxChokeStepSize.Value = (settings.chokeStepSize/1000.0);
+            dashboard.nbxMinChoke.Value = (settings.chokeMinSize/1000.0);
+            dashboard.nbxFixedChokeSize.Value =   (settings.choke/1000.0);
             dashboard.chbDynamicClientId.IsChecked = settings.dynamicClientId;
             dashboard.nbxMinClientId.Value = settings.minClientId;
             dashboard.nbxMaxClientId.Value = settings.maxClientId;

@@ -1,4 +1,5 @@
 using Microsoft.UI.Xaml.Controls;
+using RALRENOR.Backend.Database;
 using RALRENOR.Backend.Settings;
 
 namespace RALRENOR.Backend.Pages.Dashboards
@@ -29,6 +30,7 @@ namespace RALRENOR.Backend.Pages.Dashboards
             else
             {
                 Setting.useLocalDb = false;
+                Credentials.dbConnectionString = DbUtil.makeConnectionString(Setting.remoteDbUserName, Setting.remoteDbPassword);
                 dashboard.btnViewMarketData.IsEnabled = false;
             }
 

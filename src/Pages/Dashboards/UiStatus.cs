@@ -1,6 +1,7 @@
 using Microsoft.UI.Xaml.Media.Animation;
 using System;
 using System.Threading.Tasks;
+using RALRENOR.Backend.Settings;
 
 namespace RALRENOR.Backend.Pages.Dashboards
 {
@@ -82,9 +83,21 @@ namespace RALRENOR.Backend.Pages.Dashboards
             setDiskSizeLabels();
 
         }
-        public void getLatestPuller()
+        /// <summary>
+        /// async void, like databaseSizeUpdate: the query runs on a worker thread and each puller
+        /// with its latest pull is then shown in the log panel.
+        /// </summary>
+        public async void getLatestPuller()
         {
-
+            await Task.Run(() => StatusUpdater.updateLatestPuller());
+            if (StatusUpdater.pullers.Count == 0)
+            {
+                await dashboard.addLog($"No pull in the last {Setting.lastPullerCheckHr} hours");
+            }
+            foreach (Puller puller in StatusUpdater.pullers)
+            {
+                await dashboard.addLog($"Latest pull of {puller.pullerName}: {puller.latestPull}");
+            }
         }
     }
 

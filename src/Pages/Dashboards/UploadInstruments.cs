@@ -34,9 +34,9 @@ namespace RALRENOR.Backend.Pages.Dashboards
             _dashboard = dashboard;
             localDbOperations = new LocalDbOperations(_dashboard);
 
-            // The schema is created only when the database file is missing or empty. An existing,
-            // non-empty file is used as it stands.
-            if (!File.Exists(Settings.Setting.localDbAddress) || (new FileInfo(Settings.Setting.localDbAddress)).Length == 0)
+            // The schema is created only for the local database, when its file is missing or empty.
+            // An existing, non-empty file is used as it stands.
+            if (Settings.Setting.useLocalDb && (!File.Exists(Settings.Setting.localDbAddress) || (new FileInfo(Settings.Setting.localDbAddress)).Length == 0))
             {
                 _dbContext.Database.EnsureCreated();
 
