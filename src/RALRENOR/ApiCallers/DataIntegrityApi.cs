@@ -18,18 +18,7 @@ namespace RALRENOR.ApiCallers
         {
             string apiUrl = "https://api3.service.example/CleanData";
 
-            // This may be null when there is no session or the refresh failed. The call still goes
-            // out, and the server's rejection takes the error branch.
-            var bearerToken = await AuthApi.GetAccessTokenAsync();
-
-            HttpClient client = new HttpClient();
-            client.DefaultRequestHeaders.Clear();
-
-            client.DefaultRequestHeaders.Authorization =
-new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", bearerToken);
-
-            client.DefaultRequestHeaders.Add("CF-Access-Client-Id", "YOUR_CF_ACCESS_CLIENT_ID");
-            client.DefaultRequestHeaders.Add("CF-Access-Client-Secret", "YOUR_CF_ACCESS_CLIENT_SECRET");
+            HttpClient client = await ServiceClient.create();
 
             CleanDataObject output = new CleanDataObject();
             // This changes the caller's object, so saveToCloud stays set on it after the call.

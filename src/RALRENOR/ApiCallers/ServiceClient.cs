@@ -7,8 +7,8 @@ namespace RALRENOR.ApiCallers
     {
         /// <summary>
         /// A new HttpClient for one call to RALRENOR's services, carrying the bearer token and the
-        /// access headers that DataIntegrityApi sends. The token may be null when there is no
-        /// session; the call still goes out and the server's rejection takes the error branch.
+        /// access headers. The token may be null when there is no session or the refresh failed;
+        /// the call still goes out, and the server's rejection takes the error branch.
         /// </summary>
         public static async Task<HttpClient> create()
         {
