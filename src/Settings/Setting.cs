@@ -186,6 +186,14 @@ namespace RALRENOR.Backend.Settings
 
         public static string localDbAddress = @"C:\RALRENOR\HistoAppC1.db";
 
+        /// <summary>
+        /// The sign-in service and RALRENOR's other services (data integrity, requests, status, upload,
+        /// update). Each is taken from its environment variable when that is set, so the app can be
+        /// pointed at the stand-in in stubs/ServicesStandIn. The sign-in address keeps its leading space.
+        /// </summary>
+        public static string authUrl = Environment.GetEnvironmentVariable("RALRENOR_AUTH_URL") ?? " https://api6.service.example/api/Auth";
+        public static string servicesUrl = Environment.GetEnvironmentVariable("RALRENOR_SERVICES_URL") ?? "https://api3.service.example";
+
         public static bool setProgressZeroWhenError366 = true;
         public static int secondsToResetTwsConnection = 600;
         public static int rejectDataWithMinDaysJumpOf = 5;

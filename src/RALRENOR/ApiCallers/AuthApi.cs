@@ -9,6 +9,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.IdentityModel.Tokens;
 using RALRENOR.ApiCallers.Models;
+using RALRENOR.Backend.Settings;
 using Windows.Storage;
 
 namespace RALRENOR.ApiCallers
@@ -20,10 +21,10 @@ namespace RALRENOR.ApiCallers
     internal class AuthApi
     {
         /// <summary>
-        /// The leading space is part of the string, so every URL built from it starts with that
-        /// space.
+        /// Setting.authUrl; its default keeps a leading space, so every URL built from it starts
+        /// with that space.
         /// </summary>
-        static string mainUrl = " https://api6.service.example/api/Auth";
+        static string mainUrl = Setting.authUrl;
 
         /// <summary>
         /// Returns true only on a success status. Any failure, including an exception, is logged

@@ -16,7 +16,7 @@ namespace RALRENOR.ApiCallers
         /// <param name="cleanDataObject"></param>
         public static async Task<CleanDataObject> check(CleanDataObject cleanDataObject, Dashboard dashboard)
         {
-            string apiUrl = "https://api3.service.example/CleanData";
+            string apiUrl = RALRENOR.Backend.Settings.Setting.servicesUrl + "/CleanData";
 
             HttpClient client = await ServiceClient.create();
 

@@ -19,7 +19,7 @@ namespace RALRENOR.ApiCallers
         /// </summary>
         public static async Task<List<RequestAndStatistics>> getRequests()
         {
-            string apiUrl = "https://api3.service.example/Requests?count=" + Setting.noOfFetch;
+            string apiUrl = Setting.servicesUrl + "/Requests?count=" + Setting.noOfFetch;
 
             HttpClient client = await ServiceClient.create();
 

@@ -15,7 +15,7 @@ namespace RALRENOR.ApiCallers
         /// </summary>
         public static async Task<ProgressStatus> getStatus()
         {
-            string apiUrl = "https://api3.service.example/Status";
+            string apiUrl = RALRENOR.Backend.Settings.Setting.servicesUrl + "/Status";
 
             HttpClient client = await ServiceClient.create();
 

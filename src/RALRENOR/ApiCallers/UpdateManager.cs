@@ -17,7 +17,7 @@ namespace RALRENOR.ApiCallers
         /// </summary>
         public static async Task CheckForUpdateAsync(Dashboard dashboard)
         {
-            string apiUrl = "https://api3.service.example/Version";
+            string apiUrl = Setting.servicesUrl + "/Version";
             try
             {
                 HttpClient client = await ServiceClient.create();

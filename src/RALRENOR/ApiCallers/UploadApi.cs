@@ -19,7 +19,7 @@ namespace RALRENOR.ApiCallers
         /// </summary>
         public static async Task<List<RequestAndStatistics>> uploadAsync(string path, Dashboard dashboard)
         {
-            string apiUrl = "https://api3.service.example/Upload";
+            string apiUrl = RALRENOR.Backend.Settings.Setting.servicesUrl + "/Upload";
 
             HttpClient client = await ServiceClient.create();
 
