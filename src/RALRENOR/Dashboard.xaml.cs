@@ -921,7 +921,9 @@ namespace RALRENOR
         /// </summary>
         private void portChanged(object sender, Microsoft.UI.Xaml.Controls.NumberBoxValueChangedEventArgs args)
         {
-            Setting.portTws = (int)nbxPort.Value;
+            // An emptied box (no port found) keeps the stored port.
+            if (!double.IsNaN(nbxPort.Value))
+                Setting.portTws = (int)nbxPort.Value;
         }
         /// <summary>
         /// The market is added both to the grid and to Setting.markets, and the box is then cleared

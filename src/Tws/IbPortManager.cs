@@ -76,7 +76,7 @@ namespace RALRENOR.Backend.Tws
             {
                 _dashboard.addLog("Default ports not found. Scanning additional ports...");
 
-                return null;
+                return ScanPortsInRange(_defaultPorts.Min(), _defaultPorts.Max());
             }
             return null;
         }

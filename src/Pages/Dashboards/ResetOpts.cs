@@ -27,8 +27,6 @@ namespace RALRENOR.Backend.Pages.Dashboards
         {
             try
             {
-                // Does nothing at present, so identifiers and startDate stay null and every OPT
-                // request is reset.
                 readFormData();
                             string query = makeQuery();
                         dbContext.Database.ExecuteSqlRaw(query);
@@ -39,8 +37,13 @@ namespace RALRENOR.Backend.Pages.Dashboards
                 MsgLogger.WriteLine(ex);
             }
         }
+        /// <summary>
+        /// An empty identifiers box resets every OPT request; no start date picked clears FromDate.
+        /// </summary>
         private void readFormData()
         {
+            identifiers = dashboard.txbResetOptsIdentifiers.Text;
+            startDate = dashboard.dpResetOptsStartDate.SelectedDate?.DateTime;
         }
         private string makeQuery()
         {
