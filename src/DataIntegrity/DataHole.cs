@@ -32,8 +32,8 @@ namespace RALRENOR.Backend.DataIntegrity
             }
             var expectedNoOfHistoricalRecords = MissedPoints.countNoOfPoints((DateTime)fromDate, (DateTime)toDate, originalRequestAndStatistic.Currency, originalRequestAndStatistic.Increment);
             // Despite its name this is true while retries remain: NoOfRetry at or below retryNo. A
-            // null NoOfRetry compares false, so a first request never retries here.
-            var isMaxRetryReached = (requestAndStatistic.NoOfRetry <= Settings.Setting.retryNo);
+            // null NoOfRetry counts as no retries yet, so a first request may retry here.
+            var isMaxRetryReached = ((requestAndStatistic.NoOfRetry ?? 0) <= Settings.Setting.retryNo);
             // A retry needs both fewer bars than the acceptable fraction of the expected count and
             // retries still available. Example: 100 expected with fraction 0.9 retries at 89 bars
             // or fewer.
@@ -45,8 +45,8 @@ namespace RALRENOR.Backend.DataIntegrity
                 }
                 requestAndStatistic.NoOfMissedPoints = expectedNoOfHistoricalRecords - histoData.Count;
                 System.Diagnostics.Debug.WriteLine($"Identifier:{requestAndStatistic.Identifier}, Id = {requestAndStatistic.Id}, no of missed datapoints = {requestAndStatistic.NoOfMissedPoints}");
-                // Checks the original request's counter but increments the working copy.
-                if (originalRequestAndStatistic.NoOfRetry == null)
+                // A null count means no retries yet, so the first retry sets it to 1.
+                if (requestAndStatistic.NoOfRetry == null)
                 {
                     requestAndStatistic.NoOfRetry = 1;
                 }

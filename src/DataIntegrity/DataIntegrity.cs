@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using RALRENOR.Backend.Models;
 using RALRENOR.Backend.Settings;
@@ -13,198 +14,194 @@ namespace RALRENOR.Backend.DataIntegrity
                 "USD", 
                 new List<DateOnly>
                 {
-                    DateOnly.Parse("11/12/2018"),
-                    DateOnly.Parse("11/22/2018"),
-                    DateOnly.Parse("12/25/2018"),
-                    DateOnly.Parse("1/1/2019"),
-                    DateOnly.Parse("1/21/2019"),
-                    DateOnly.Parse("2/18/2019"),
-                    DateOnly.Parse("4/19/2019"),
-                    DateOnly.Parse("5/27/2019"),
-                    DateOnly.Parse("7/4/2019"),
-                    DateOnly.Parse("9/2/2019"),
-                    DateOnly.Parse("11/11/2019"),
-                    DateOnly.Parse("11/28/2019"),
-                    DateOnly.Parse("12/25/2019"),
-                    DateOnly.Parse("1/1/2020"),
-                    DateOnly.Parse("1/20/2020"),
-                    DateOnly.Parse("2/17/2020"),
-                    DateOnly.Parse("4/10/2020"),
-                    DateOnly.Parse("5/25/2020"),
-                    DateOnly.Parse("7/3/2020"),
-                    DateOnly.Parse("9/7/2020"),
-                    DateOnly.Parse("11/11/2020"),
-                    DateOnly.Parse("11/26/2020"),
-                    DateOnly.Parse("12/25/2020"),
-                    DateOnly.Parse("1/1/2021"),
-                    DateOnly.Parse("1/18/2021"),
-                    DateOnly.Parse("2/15/2021"),
-                    DateOnly.Parse("4/2/2021"),
-                    DateOnly.Parse("5/31/2021"),
-                    DateOnly.Parse("7/5/2021"),
-                    DateOnly.Parse("9/6/2021"),
-                    DateOnly.Parse("11/11/2021"),
-                    DateOnly.Parse("11/25/2021"),
-                    DateOnly.Parse("12/24/2021"),
-                    DateOnly.Parse("1/17/2022"),
-                    DateOnly.Parse("2/21/2022"),
-                    DateOnly.Parse("4/15/2022"),
-                    DateOnly.Parse("5/30/2022"),
-                    DateOnly.Parse("6/20/2022"),
-                    DateOnly.Parse("7/4/2022"),
-                    DateOnly.Parse("9/5/2022"),
-                    DateOnly.Parse("11/11/2022"),
-                    DateOnly.Parse("11/24/2022"),
-                    DateOnly.Parse("12/26/2022"),
-                    DateOnly.Parse("1/2/2023"),
-                    DateOnly.Parse("1/16/2023"),
-                    DateOnly.Parse("2/20/2023"),
-                    DateOnly.Parse("4/7/2023"),
-                    DateOnly.Parse("5/29/2023"),
-                    DateOnly.Parse("7/4/2023"),
-                    DateOnly.Parse("9/4/2023"),
-                    DateOnly.Parse("11/10/2023"),
-                    DateOnly.Parse("11/23/2023"),
-                    DateOnly.Parse("12/25/2023"),
-                    DateOnly.Parse("1/1/2024"),
-                    DateOnly.Parse("1/15/2024"),
-                    DateOnly.Parse("2/19/2024"),
-                    DateOnly.Parse("3/29/2024"),
-                    DateOnly.Parse("5/27/2024"),
-                    DateOnly.Parse("6/19/2024"),
-                    DateOnly.Parse("7/4/2024"),
-                    DateOnly.Parse("9/2/2024"),
-                    DateOnly.Parse("11/11/2024"),
-                    DateOnly.Parse("11/28/2024"),
-                    DateOnly.Parse("12/25/2024"),
-                    DateOnly.Parse("1/1/2025"),
-                    DateOnly.Parse("1/20/2025"),
-                    DateOnly.Parse("2/17/2025"),
-                    DateOnly.Parse("4/18/2025"),
-                    DateOnly.Parse("5/26/2025"),
-                    DateOnly.Parse("6/19/2025"),
-                    DateOnly.Parse("7/4/2025"),
-                    DateOnly.Parse("9/1/2025"),
-                    DateOnly.Parse("11/11/2025"),
-                    DateOnly.Parse("11/27/2025"),
-                    DateOnly.Parse("12/25/2025"),
-                    DateOnly.Parse("1/1/2026"),
-                    DateOnly.Parse("1/19/2026"),
-                    DateOnly.Parse("2/16/2026"),
-                    DateOnly.Parse("4/3/2026"),
-                    DateOnly.Parse("5/25/2026"),
-                    DateOnly.Parse("7/3/2026"),
-                    DateOnly.Parse("9/7/2026"),
-                    DateOnly.Parse("11/11/2026"),
-                    DateOnly.Parse("11/26/2026"),
-                    DateOnly.Parse("12/25/2026"),
-                    DateOnly.Parse("1/1/2027"),
-                    DateOnly.Parse("1/18/2027"),
-                    DateOnly.Parse("2/15/2027"),
-                    DateOnly.Parse("3/26/2027"),
-                    DateOnly.Parse("5/31/2027"),
-                    DateOnly.Parse("6/18/2027"),
-                    DateOnly.Parse("7/5/2027"),
-                    DateOnly.Parse("9/6/2027"),
+                    DateOnly.Parse("11/12/2018", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("11/22/2018", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("12/25/2018", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("1/1/2019", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("1/21/2019", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("2/18/2019", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("4/19/2019", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("5/27/2019", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("7/4/2019", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("9/2/2019", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("11/11/2019", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("11/28/2019", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("12/25/2019", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("1/1/2020", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("1/20/2020", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("2/17/2020", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("4/10/2020", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("5/25/2020", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("7/3/2020", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("9/7/2020", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("11/11/2020", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("11/26/2020", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("12/25/2020", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("1/1/2021", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("1/18/2021", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("2/15/2021", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("4/2/2021", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("5/31/2021", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("7/5/2021", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("9/6/2021", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("11/11/2021", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("11/25/2021", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("12/24/2021", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("1/17/2022", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("2/21/2022", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("4/15/2022", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("5/30/2022", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("6/20/2022", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("7/4/2022", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("9/5/2022", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("11/11/2022", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("11/24/2022", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("12/26/2022", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("1/2/2023", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("1/16/2023", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("2/20/2023", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("4/7/2023", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("5/29/2023", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("7/4/2023", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("9/4/2023", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("11/10/2023", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("11/23/2023", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("12/25/2023", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("1/1/2024", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("1/15/2024", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("2/19/2024", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("3/29/2024", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("5/27/2024", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("6/19/2024", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("7/4/2024", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("9/2/2024", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("11/11/2024", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("11/28/2024", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("12/25/2024", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("1/1/2025", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("1/20/2025", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("2/17/2025", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("4/18/2025", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("5/26/2025", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("6/19/2025", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("7/4/2025", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("9/1/2025", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("11/11/2025", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("11/27/2025", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("12/25/2025", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("1/1/2026", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("1/19/2026", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("2/16/2026", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("4/3/2026", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("5/25/2026", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("7/3/2026", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("9/7/2026", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("11/11/2026", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("11/26/2026", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("12/25/2026", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("1/1/2027", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("1/18/2027", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("2/15/2027", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("3/26/2027", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("5/31/2027", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("6/18/2027", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("7/5/2027", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("9/6/2027", CultureInfo.InvariantCulture),
                 }
             },
            {
                 "CAD", 
                 new List<DateOnly>
                 {
-                    DateOnly.Parse("11/12/2018"),
-                    DateOnly.Parse("11/22/2018"),
-                    DateOnly.Parse("12/25/2018"),
-                    DateOnly.Parse("1/1/2019"),
-                    DateOnly.Parse("1/21/2019"),
-                    DateOnly.Parse("2/18/2019"),
-                    DateOnly.Parse("4/19/2019"),
-                    DateOnly.Parse("5/27/2019"),
-                    DateOnly.Parse("7/4/2019"),
-                    DateOnly.Parse("9/2/2019"),
-                    DateOnly.Parse("11/11/2019"),
-                    DateOnly.Parse("11/28/2019"),
-                    DateOnly.Parse("12/25/2019"),
-                    DateOnly.Parse("1/1/2020"),
-                    DateOnly.Parse("1/20/2020"),
-                    DateOnly.Parse("2/17/2020"),
-                    DateOnly.Parse("4/10/2020"),
-                    DateOnly.Parse("5/25/2020"),
-                    DateOnly.Parse("7/3/2020"),
-                    DateOnly.Parse("9/7/2020"),
-                    DateOnly.Parse("11/11/2020"),
-                    DateOnly.Parse("11/26/2020"),
-                    DateOnly.Parse("12/25/2020"),
-                    DateOnly.Parse("1/1/2021"),
-                    DateOnly.Parse("1/18/2021"),
-                    DateOnly.Parse("2/15/2021"),
-                    DateOnly.Parse("4/2/2021"),
-                    DateOnly.Parse("5/31/2021"),
-                    DateOnly.Parse("7/5/2021"),
-                    DateOnly.Parse("9/6/2021"),
-                    DateOnly.Parse("11/11/2021"),
-                    DateOnly.Parse("11/25/2021"),
-                    DateOnly.Parse("12/24/2021"),
-                    DateOnly.Parse("1/17/2022"),
-                    DateOnly.Parse("2/21/2022"),
-                    DateOnly.Parse("4/15/2022"),
-                    DateOnly.Parse("5/30/2022"),
-                    DateOnly.Parse("6/20/2022"),
-                    DateOnly.Parse("7/4/2022"),
-                    DateOnly.Parse("9/5/2022"),
-                    DateOnly.Parse("11/11/2022"),
-                    DateOnly.Parse("11/24/2022"),
-                    DateOnly.Parse("12/26/2022"),
-                    DateOnly.Parse("1/2/2023"),
-                    DateOnly.Parse("1/16/2023"),
-                    DateOnly.Parse("2/20/2023"),
-                    DateOnly.Parse("4/7/2023"),
-                    DateOnly.Parse("5/29/2023"),
-                    DateOnly.Parse("7/4/2023"),
-                    DateOnly.Parse("9/4/2023"),
-                    DateOnly.Parse("11/10/2023"),
-                    DateOnly.Parse("11/23/2023"),
-                    DateOnly.Parse("12/25/2023"),
-                    DateOnly.Parse("1/1/2024"),
-                    DateOnly.Parse("1/15/2024"),
-                    DateOnly.Parse("2/19/2024"),
-                    DateOnly.Parse("3/29/2024"),
-                    DateOnly.Parse("5/27/2024"),
-                    DateOnly.Parse("6/19/2024"),
-                    DateOnly.Parse("7/4/2024"),
-                    DateOnly.Parse("9/2/2024"),
-                    DateOnly.Parse("11/11/2024"),
-                    DateOnly.Parse("11/28/2024"),
-                    DateOnly.Parse("12/25/2024"),
-                    DateOnly.Parse("1/1/2025"),
-                    DateOnly.Parse("1/20/2025"),
-                    DateOnly.Parse("2/17/2025"),
-                    DateOnly.Parse("4/18/2025"),
-                    DateOnly.Parse("5/26/2025"),
-                    DateOnly.Parse("6/19/2025"),
-                    DateOnly.Parse("7/4/2025"),
-                    DateOnly.Parse("9/1/2025"),
-                    DateOnly.Parse("11/11/2025"),
-                    DateOnly.Parse("11/27/2025"),
-                    DateOnly.Parse("12/25/2025"),
-                    DateOnly.Parse("1/1/2026"),
-                    DateOnly.Parse("1/19/2026"),
-                    DateOnly.Parse("2/16/2026"),
-                    DateOnly.Parse("4/3/2026"),
-                    DateOnly.Parse("5/25/2026"),
-                    DateOnly.Parse("7/3/2026"),
-                    DateOnly.Parse("9/7/2026"),
-                    DateOnly.Parse("11/11/2026"),
-                    DateOnly.Parse("11/26/2026"),
-                    DateOnly.Parse("12/25/2026"),
-                    DateOnly.Parse("1/1/2027"),
-                    DateOnly.Parse("1/18/2027"),
-                    DateOnly.Parse("2/15/2027"),
-                    DateOnly.Parse("3/26/2027"),
-                    DateOnly.Parse("5/31/2027"),
-                    DateOnly.Parse("6/18/2027"),
-                    DateOnly.Parse("7/5/2027"),
-                    DateOnly.Parse("9/6/2027"),
+                    DateOnly.Parse("12/25/2018", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("12/26/2018", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("1/1/2019", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("2/18/2019", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("4/19/2019", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("5/20/2019", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("7/1/2019", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("8/5/2019", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("9/2/2019", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("10/14/2019", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("12/25/2019", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("12/26/2019", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("1/1/2020", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("2/17/2020", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("4/10/2020", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("5/18/2020", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("7/1/2020", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("8/3/2020", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("9/7/2020", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("10/12/2020", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("12/25/2020", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("12/28/2020", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("1/1/2021", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("2/15/2021", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("4/2/2021", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("5/24/2021", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("7/1/2021", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("8/2/2021", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("9/6/2021", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("10/11/2021", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("12/27/2021", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("12/28/2021", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("1/3/2022", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("2/21/2022", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("4/15/2022", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("5/23/2022", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("7/1/2022", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("8/1/2022", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("9/5/2022", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("10/10/2022", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("12/26/2022", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("12/27/2022", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("1/2/2023", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("2/20/2023", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("4/7/2023", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("5/22/2023", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("7/3/2023", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("8/7/2023", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("9/4/2023", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("10/9/2023", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("12/25/2023", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("12/26/2023", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("1/1/2024", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("2/19/2024", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("3/29/2024", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("5/20/2024", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("7/1/2024", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("8/5/2024", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("9/2/2024", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("10/14/2024", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("12/25/2024", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("12/26/2024", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("1/1/2025", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("2/17/2025", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("4/18/2025", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("5/19/2025", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("7/1/2025", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("8/4/2025", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("9/1/2025", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("10/13/2025", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("12/25/2025", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("12/26/2025", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("1/1/2026", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("2/16/2026", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("4/3/2026", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("5/18/2026", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("7/1/2026", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("8/3/2026", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("9/7/2026", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("10/12/2026", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("12/25/2026", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("12/28/2026", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("1/1/2027", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("2/15/2027", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("3/26/2027", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("5/24/2027", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("7/1/2027", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("8/2/2027", CultureInfo.InvariantCulture),
+                    DateOnly.Parse("9/6/2027", CultureInfo.InvariantCulture),
                 }
             }
         };
@@ -313,11 +310,10 @@ namespace RALRENOR.Backend.DataIntegrity
         {
             int workingDays = 0;
 
-            // The loop keeps startDate's time of day and runs while it is not later than endDate
-            // plus one day. When start and end share a time of day, the day after endDate is
-            // counted too. For example, Monday to Friday also checks Saturday, which is skipped,
-            // so it gives 5.
-            for (var i = startDate; i <= endDate.AddDays(1); i = i.AddDays(1))
+            // The loop keeps startDate's time of day and runs while its day is not later than
+            // endDate's day, so each day from start to end counts once whatever the times. For
+            // example, Monday to Thursday gives 4.
+            for (var i = startDate; i.Date <= endDate.Date; i = i.AddDays(1))
             {
                 if (i.DayOfWeek != DayOfWeek.Saturday && i.DayOfWeek != DayOfWeek.Sunday && (!Holidays.isHoliday(currency, i)))
                 {
@@ -341,19 +337,23 @@ namespace RALRENOR.Backend.DataIntegrity
         }
 
         /// <summary>
-        /// Runs the whole treatment up to five times. Any exception restarts it from the top,
-        /// reassigning the fields from the arguments, so every step must tolerate being run again
-        /// on a request it already changed. If all five attempts throw, the request comes back in
-        /// whatever state the last attempt left it.
+        /// Runs the whole treatment up to five times. Any exception is logged and restarts it from
+        /// the top, reassigning the fields from the arguments and restoring the retry count and
+        /// failed accounts, so a rerun does not count them twice. If all five attempts throw, the
+        /// request comes back with progress 0, so it is queued again rather than taken as done.
         /// </summary>
         public RequestAndStatistics treat(RequestAndStatistics requestAndStatistic, RequestAndStatistics originalRequestAndStatistic, List<HistoData> histoData, DateTime pulledFromDate, DateTime pulledToDate)
         {
             var attempt = 0;
+            var noOfRetry = requestAndStatistic.NoOfRetry;
+            var failedAccount = requestAndStatistic.FailedAccount;
             while (attempt < 5)
             {
                 try
                 {
                     this.requestAndStatistic = requestAndStatistic;
+                    this.requestAndStatistic.NoOfRetry = noOfRetry;
+                    this.requestAndStatistic.FailedAccount = failedAccount;
                     this.requestAndStatistic.Progress = 100;
                     this.originalRequestAndStatistic = originalRequestAndStatistic;
                     // Drops duplicate bars that share timestamp, identifier, currency, security
@@ -386,10 +386,10 @@ namespace RALRENOR.Backend.DataIntegrity
 
                     dataHole = new DataHole(this.requestAndStatistic, originalRequestAndStatistic,
                         this.histoData, pulledFromDate, pulledToDate);
-                    // DataHole returns the request object that the private steps read through
-                    // this.requestAndStatistic; handleNotSubscribed may swap that for the original,
-                    // so the result is taken from it once every step has run.
-                    requestAndStatistic = dataHole.treat();
+                    // The private steps below go on with the request DataHole returns;
+                    // handleNotSubscribed may swap that for the original, so the result is taken
+                    // from this.requestAndStatistic once every step has run.
+                    this.requestAndStatistic = dataHole.treat();
 
                     checkProgress();
                     handleNotSubscribed();
@@ -404,9 +404,14 @@ namespace RALRENOR.Backend.DataIntegrity
                     break;
 
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
                     attempt++;
+                    LogManager.MsgLogger.WriteLine($"Treating request {requestAndStatistic.Id} failed in attempt {attempt}: {ex}");
+                    if (attempt == 5)
+                    {
+                        requestAndStatistic.Progress = 0;
+                    }
                 }
             }
 
@@ -577,10 +582,10 @@ namespace RALRENOR.Backend.DataIntegrity
         private void handleBreakRequest()
         {
             // A FromDate that moved by more than one day means a new segment is being pulled. A
-            // shift of exactly one day does not count. Retries, failed accounts and missed counts
-            // are then cleared for that segment.
+            // forward shift of exactly one day does not count. Retries, failed accounts and missed
+            // counts are then cleared for that segment.
             if (originalRequestAndStatistic.FromDate != requestAndStatistic.FromDate &&
-                originalRequestAndStatistic.FromDate != requestAndStatistic.FromDate.Value.AddDays(1) &&
+                originalRequestAndStatistic.FromDate != requestAndStatistic.FromDate.Value.AddDays(-1) &&
                 requestAndStatistic.ToDate != null &&
                 requestAndStatistic.FromDate < requestAndStatistic.ToDate)
             {

@@ -23,9 +23,9 @@ namespace RALRENOR.Backend.DataIntegrity
             }
             else
             {
-                // Contains is a substring test, so a user whose name is part of one already listed
-                // is skipped. Duplicates are added only when addRepeatedAccountAsFailed is set.
-                if(failedAccountsString.Contains(newAccount) == false || RALRENOR.Backend.Settings.Setting.addRepeatedAccountAsFailed)
+                // A user already in the comma-separated list is added again only when
+                // addRepeatedAccountAsFailed is set.
+                if(failedAccountsString.Split(',').Contains(newAccount) == false || RALRENOR.Backend.Settings.Setting.addRepeatedAccountAsFailed)
                 {
                     failedAccountsString = failedAccountsString + "," + newAccount;
                 }

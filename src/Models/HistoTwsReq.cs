@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using IBApi;
+using RALRENOR.Backend.Utilities;
 
 namespace RALRENOR.Backend.Models
 {
@@ -42,9 +44,18 @@ namespace RALRENOR.Backend.Models
             fillPrivateParams(identifier, currency, from, to, startTime, endTime, increment, dataType, rthDataOnly);
             fillContract();
             barSizeSetting = increment;
-            // Self-assignment leaves useRTH at its default of 0; rthDataOnly is stored but not
-            // applied here.
-            this.useRTH = this.useRTH;
+            // The request ends at to and endTime (the whole day when no end time is given) and
+            // reaches back to from and startTime, in whole days.
+            DateOnly? fromDay = Convertor.String2Date(from), toDay = Convertor.String2Date(to);
+            if (fromDay != null && toDay != null)
+            {
+                DateTime fromDateTime = Convertor.combineDateAndTime(fromDay.Value, Convertor.String2Time(startTime) ?? new TimeOnly(0, 0, 0));
+                DateTime toDateTime = Convertor.combineDateAndTime(toDay.Value, Convertor.String2Time(endTime) ?? new TimeOnly(23, 59, 59));
+                endDateTime = toDateTime.ToString("yyyyMMdd-HH:mm:ss");
+                durationStr = $"{Math.Ceiling((toDateTime - fromDateTime).TotalDays)} D";
+            }
+            // "1" asks for regular trading hours only; an empty value leaves all hours.
+            this.useRTH = Convertor.String2Int(rthDataOnly) ?? 0;
             whatToShow = dataType;
             formatDate = 1;
             keepUpToDate = false;
@@ -79,12 +90,15 @@ namespace RALRENOR.Backend.Models
                 Contract.Symbol = mixedIdfSplitted[0];
                 for (var i = 1; i < l - 3; i++)
                     Contract.Symbol = Contract.Symbol + " " + mixedIdfSplitted[i];
-                // Double.Parse uses the current culture and throws on a non-numeric strike token.
-                Contract.Strike = Double.Parse(mixedIdfSplitted[l - 2]);
-                Contract.SecType = "STK";
+                // The strike is read with a dot as decimal point whatever the culture, and a
+                // non-numeric strike token throws.
+                Contract.Strike = Double.Parse(mixedIdfSplitted[l - 2], CultureInfo.InvariantCulture);
+                Contract.SecType = "OPT";
                 Contract.Currency = currency;
                 var dateOnIdf = mixedIdfSplitted[l - 3];
                 dateOnIdf = dateOnIdf.Replace("'", "+");
+                // The format's space also lets the day and month stand together, as in 15Jan'25.
+                Contract.LastTradeDateOrContractMonth = DateTime.ParseExact(dateOnIdf, dateFormat, CultureInfo.InvariantCulture, DateTimeStyles.AllowInnerWhite).ToString("yyyyMMdd");
                 // Right defaults to "C", so a last token that is neither put nor call is treated
                 // as a call.
                 Contract.Right = "C";

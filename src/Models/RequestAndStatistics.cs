@@ -53,6 +53,11 @@ namespace RALRENOR.Backend.Models
                 && Mult == fr.Mult
                 && ToDate == fr.ToDate
                 && FromDate == fr.FromDate
+                && StartTime == fr.StartTime
+                && EndTime == fr.EndTime
+                && Exchange == fr.Exchange
+                && Strike == fr.Strike
+                && POrC == fr.POrC
                 && Increment == fr.Increment
                 && DataType == fr.DataType
                 && RTHDataOnly == fr.RTHDataOnly

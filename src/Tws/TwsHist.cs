@@ -157,22 +157,24 @@ namespace RALRENOR.Backend.Tws
                     clientSocket.eConnect(Setting.hostTws, Setting.portTws, clientId);
                     reader = new EReader(clientSocket, readerSignal);
                     reader.Start();
+                    EClientSocket threadSocket = clientSocket;
+                    EReader threadReader = reader;
                     mainThread = new Thread(() =>
                     {
-                        // The reader thread runs only while the socket reports connected. Each
-                        // pass also publishes the connection state. An exception here ends the
-                        // thread.
-                        while (connectionStatus())
+                        // The reader thread runs only while its own socket is the current one and
+                        // reports connected, so a reconnect ends it. Each pass also publishes the
+                        // connection state. An exception here is logged and ends the thread.
+                        while (threadSocket == clientSocket && connectionStatus())
                         {
                             try
                             {
                                 readerSignal.waitForSignal();
-                                reader.processMsgs();
+                                threadReader.processMsgs();
                             }
                             catch (Exception ex)
                             {
                                 MsgLogger.WriteLine($"signal does not respond {ex}");
-                                throw;
+                                break;
                             }
 
                             Thread.Sleep(200);
@@ -252,6 +254,7 @@ namespace RALRENOR.Backend.Tws
                 requestAndStatistic.ReqStartDate = DateTime.Now;
                 Contract contract = requestAndStatistic.getContract();
                 invalidSecurity = false;
+                shouldSkipRequest = false;
                 DateTime? startDateTime = getStartDateTime(ref requestAndStatistic, contract);
                 fromDate = startDateTime;
 
@@ -297,7 +300,9 @@ namespace RALRENOR.Backend.Tws
             catch (Exception ex)
             {
                 MsgLogger.WriteLine(ex.ToString());
-
+                requestAndStatistic.Error = ex.Message;
+                requestAndStatistic.HasError = true;
+                requestAndStatistic.Progress = 0;
             }
             requestAndStatistic.TwsId = CurrentContract.UserId;
             return requestAndStatistic;
@@ -579,8 +584,8 @@ namespace RALRENOR.Backend.Tws
                 failCounter++;
                 MsgLogger.WriteLine($"Thread went to sleep before retry, retry no: {i}");
                 MsgLogger.WriteLine("retry sleep finished");
-                // Once set, this stays set for this instance, so every later step loop breaks
-                // before its first step.
+                // Once set, the step loop of this request breaks before its next step; getData
+                // clears it for the next request.
                 if (i == (Setting.retryNo - 1) && CurrentContract.ErrorMsg != null && CurrentContract.ErrorMsg.ToLower().Contains("no security"))
                 {
                     shouldSkipRequest = true;
@@ -958,7 +963,7 @@ namespace RALRENOR.Backend.Tws
 
         private void setCurrentContractHeadTime(DateTime? startDateTime)
         {
-            if (CurrentContract.headTimeStamp != null)
+            if (startDateTime != null)
             {
                 setCurrentContractHeadTimeUse(startDateTime.Value);
             }

@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.Runtime.Loader;
 using RALRENOR.Backend.DataIntegrity;
 using RALRENOR.Backend.Models;
 using RALRENOR.Backend.Settings;
@@ -74,7 +76,8 @@ namespace RALRENOR.Tests
             var result = treat(pulled(original, pulledTo), original);
 
             Assert.Equal(0, result.Progress);
-            Assert.Equal(1, result.NoOfRetry);
+            // Counted once for the empty pull and once more as a data hole.
+            Assert.Equal(2, result.NoOfRetry);
             Assert.Contains("puller1", result.FailedAccount);
             Assert.Equal(original.FromDate, result.FromDate);
         }
@@ -118,8 +121,22 @@ namespace RALRENOR.Tests
             var afterFirstTry = treat(pulled(fresh, now), fresh);
             var afterLastTry = treat(pulled(retried, now), retried);
 
-            Assert.Equal((0d, null, new DateOnly(2024, 3, 4), 1), (afterFirstTry.Progress, afterFirstTry.ToDate, afterFirstTry.FromDate, afterFirstTry.NoOfRetry));
+            Assert.Equal((0d, null, new DateOnly(2024, 3, 4), 2), (afterFirstTry.Progress, afterFirstTry.ToDate, afterFirstTry.FromDate, afterFirstTry.NoOfRetry));
             Assert.Equal((0d, null, DateOnly.FromDateTime(now), null), (afterLastTry.Progress, afterLastTry.ToDate, afterLastTry.FromDate, afterLastTry.NoOfRetry));
+        }
+
+        [Fact]
+        public void AStepThatThrowsIsRetriedWithoutCountingTwiceAndTheRequestIsQueued()
+        {
+            // A live-pulled stock with no security definition never got a step, and its retries are
+            // used up, so treatLivePulling reads the missing StepToDate on every attempt.
+            var original = request("STK", null, noOfRetry: 2);
+            var afterPull = pulled(original, pulledTo, "Error. Id: 4003, Code: 200, Msg: No security definition has been found for the request");
+            afterPull.StepToDate = null;
+
+            var result = treat(afterPull, original);
+
+            Assert.Equal((0d, 4, "puller1,puller1"), (result.Progress, result.NoOfRetry, result.FailedAccount));
         }
 
         [Fact]
@@ -135,17 +152,21 @@ namespace RALRENOR.Tests
         [Fact]
         public void DataHoleRetriesAShortPullWhileRetriesRemainAndClearsTheCountersAfter()
         {
-            var original = request("STK", new DateOnly(2024, 3, 8), noOfRetry: 1);
+            var original = request("STK", new DateOnly(2024, 3, 8));
             var bars = new List<HistoData> { new HistoData(), new HistoData(), new HistoData(), new HistoData(), new HistoData() };
             var shortPull = pulled(original, pulledTo);
             shortPull.FromDate = new DateOnly(2024, 3, 6);
+            var countedPull = pulled(original, pulledTo);
+            countedPull.NoOfRetry = 1;
             var exhausted = pulled(original, pulledTo, "some error");
             exhausted.NoOfRetry = 4;
 
             var retried = new DataHole(shortPull, original, bars, pulledFrom, pulledTo).treat();
+            var counted = new DataHole(countedPull, original, bars, pulledFrom, pulledTo).treat();
             var cleared = new DataHole(exhausted, original, bars, pulledFrom, pulledTo).treat();
 
-            Assert.Equal((35 - 5, 2, 0d), (retried.NoOfMissedPoints, retried.NoOfRetry, retried.Progress));
+            Assert.Equal((35 - 5, 1, 0d), (retried.NoOfMissedPoints, retried.NoOfRetry, retried.Progress));
+            Assert.Equal(2, counted.NoOfRetry);
             Assert.Equal(original.FromDate, retried.FromDate);
             Assert.Equal("puller1", retried.FailedAccount);
             Assert.Equal((null, 0, 0), (cleared.Error, cleared.NoOfMissedPoints, cleared.NoOfMissedDays));
@@ -159,6 +180,7 @@ namespace RALRENOR.Tests
             Assert.Equal(23400, MissedPoints.countNoOfPoints(new DateTime(2024, 3, 5, 9, 30, 0), new DateTime(2024, 3, 5, 16, 0, 0), "USD", "1 secs"));
             Assert.Equal(4 * 7, MissedPoints.countNoOfPoints(monday, friday, "USD", "1 hour"));
             Assert.Equal(5 * 7, MissedPoints.countNoOfPoints(monday, friday, "EUR", "1 hour"));
+            Assert.Equal(4 * 7, MissedPoints.countNoOfPoints(monday, new DateTime(2024, 7, 4), "EUR", "1 hour"));
             Assert.Equal(0, MissedPoints.countNoOfPoints(monday, friday, "USD", "7 hours"));
         }
 
@@ -169,6 +191,26 @@ namespace RALRENOR.Tests
             Assert.False(Holidays.isWorkingDay("USD", new DateOnly(2024, 7, 6)));
             Assert.True(Holidays.isWorkingDay("USD", new DateOnly(2024, 7, 5)));
             Assert.True(Holidays.isWorkingDay("EUR", new DateOnly(2024, 7, 4)));
+            Assert.True(Holidays.isWorkingDay("CAD", new DateOnly(2024, 7, 4)));
+            Assert.False(Holidays.isWorkingDay("CAD", new DateOnly(2024, 7, 1)));
+        }
+
+        [Fact]
+        public void TheHolidayListsReadTheSameUnderADayFirstCulture()
+        {
+            // The lists are built once per load, so a fresh load of the assembly builds them here.
+            var holidays = new AssemblyLoadContext("dayFirst", true).LoadFromAssemblyPath(typeof(Holidays).Assembly.Location)
+                .GetType(typeof(Holidays).FullName).GetMethod(nameof(Holidays.isHoliday), new[] { typeof(string), typeof(DateTime) });
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("en-GB");
+            try
+            {
+                Assert.Equal(true, holidays.Invoke(null, new object[] { "USD", new DateTime(2019, 1, 21) }));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using RALRENOR.Backend;
 using RALRENOR.Backend.Models;
@@ -23,6 +24,24 @@ namespace RALRENOR.Tests
             Assert.Equal((false, "NMS", "NASDAQ"), (stock.IncludeExpired, stock.TradingClass, stock.PrimaryExch));
             Assert.Null(cash.TradingClass);
             Assert.Equal((152.46, "C"), (option.Strike, option.Right));
+        }
+
+        [Fact]
+        public void AnOptionIdentifierBecomesAnOptionRequestOverItsRange()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var request = new HistoTwsReq("AB CD 15Jan'25 100.5 Call", "USD", "2025-01-06", "2025-01-10", "09:30:00", "16:00:00", "1 hour", "TRADES", "1");
+
+                Assert.Equal(("AB CD", "OPT", 100.5, "C", "20250115"), (request.Contract.Symbol, request.Contract.SecType, request.Contract.Strike, request.Contract.Right, request.Contract.LastTradeDateOrContractMonth));
+                Assert.Equal(("20250110-16:00:00", "5 D", 1), (request.endDateTime, request.durationStr, request.useRTH));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]
