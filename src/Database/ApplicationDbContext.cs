@@ -40,10 +40,10 @@ public class ApplicationDbContext : DbContext
             };
             string connectionStr = builder.ToString();
             var connection = new SqliteConnection(connectionStr);
-            // The connection is opened here and handed to EF, so EF will not close it itself; it
-            // stays open for the life of this context.
+            // The connection is opened here and handed to EF, so it stays open for the life of
+            // this context; EF owns it and disposes it with the context.
             connection.Open();
-            optionsBuilder.UseSqlite(connection);
+            optionsBuilder.UseSqlite(connection, contextOwnsConnection: true);
         }
         else
             optionsBuilder.UseSqlServer(Credentials.dbConnectionString, sqlOptions =>
@@ -150,9 +150,10 @@ public class ApplicationDbContextLocal : DbContext
         };
         string connectionStr = builder.ToString();
         var connection = new SqliteConnection(connectionStr);
-        // Opened before it is handed to EF, so EF leaves it open for the life of the context.
+        // Opened before it is handed to EF, so EF leaves it open for the life of the context and
+        // disposes it with the context.
         connection.Open();
-        optionsBuilder.UseSqlite(connection);
+        optionsBuilder.UseSqlite(connection, contextOwnsConnection: true);
         
     }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using RALRENOR.Backend.LogManager;
 using RALRENOR.Backend.Models;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
@@ -47,8 +48,9 @@ namespace RALRENOR.Backend.Database
             }
             catch(Exception ex)
             {
-                // Any failure, including a missing table, is reported only as this dashboard
-                // message, and the exception is dropped.
+                // Any failure, including a missing table, is logged and reported as this dashboard
+                // message.
+                MsgLogger.WriteLine(ex.Message);
                 await _dashboard.addLog("Please upload some requests first" );
             }
         }

@@ -75,8 +75,9 @@ namespace RALRENOR.Backend.Database
                     {
                         localContext.Database.EnsureCreated();
 
-                        // Rows that are already present locally are added again; this throws if
-                        // the keys collide.
+                        // The local rows are replaced by the remote ones, so a second pull does not
+                        // collide with the keys of the first.
+                        localContext.InstDesc.RemoveRange(localContext.InstDesc);
                         localContext.InstDesc.AddRange(results);
                 localContext.SaveChanges();
                     }
@@ -119,8 +120,8 @@ namespace RALRENOR.Backend.Database
                 MsgLogger.WriteLine(ex.Message);
                 result = "Error occurred during data transfer.";
             }
-            // Returns an empty string on success. A failure inside a batch is caught further down,
-            // so it never reaches this point.
+            // Returns an empty string on success. A batch that keeps failing ends the transfer
+            // further down and is reported here.
             return result;
 
         }
@@ -130,6 +131,7 @@ namespace RALRENOR.Backend.Database
             int totalItems = await localDb.HistoData.CountAsync();
             var histoDataDuplicateId = new HistoDataDuplicateId();
             int counter = 0;
+            int failedPasses = 0;
             // Each pass takes the first batchSize local rows, sends them to the remote, then
             // deletes them locally; the loop stops when the local table is empty.
             while (true)
@@ -175,12 +177,16 @@ namespace RALRENOR.Backend.Database
                     counter = counter + batch.Count;
                     MsgLogger.WriteLine($"Batch {counter} transferred to remote Db");
                     dashboard.addLog($"{counter} rows transferred to remote Db");
+                    failedPasses = 0;
                 }
                 catch (Exception ex)
                 {
-                    // A batch that keeps failing is retried forever, because the loop only exits
-                    // on an empty batch.
+                    // A batch is tried again on the next pass, up to retryNo times in a row; then
+                    // the error ends the transfer.
                     MsgLogger.WriteLine(ex.Message);
+                    failedPasses++;
+                    if (failedPasses >= Setting.retryNo)
+                        throw;
                 }
             }
             dashboard.addLog("All data transferred to the database");

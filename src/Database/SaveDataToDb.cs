@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
@@ -27,7 +28,7 @@ namespace RALRENOR.Backend.Database
         {
             List<Models.HistoData> histoDatas = new List<Models.HistoData>(_histoDatas);
             List<Models.RequestAndStatistics> requestAndStatistics = new List<Models.RequestAndStatistics>(_requestAndStatistics);
-            ApplicationDbContext context = new ApplicationDbContext();
+            using ApplicationDbContext context = new ApplicationDbContext();
             /** check integrity **/
             CleanDataObject obj = new CleanDataObject() { HistoDatas = histoDatas, RequestAndStatistics = requestAndStatistics.Select(s => s.ToDto()).ToList() };
             CleanDataObject checkedObj = await ApiCallers.DataIntegrityApi.check(obj, dashboard);
@@ -154,6 +155,9 @@ namespace RALRENOR.Backend.Database
                                 }
                                 System.Threading.Thread.Sleep(100);
                             }
+                            // A conflict that stays, such as a row deleted by another user, uses up
+                            // the tries like any other error.
+                            i++;
                         }
                         catch (Exception ev)
                         {
@@ -180,7 +184,7 @@ namespace RALRENOR.Backend.Database
                         }
                         contextLocal.SaveChanges();
                     }
-                    catch (Exception ex) { }
+                    catch (Exception ex) { MsgLogger.WriteLine(ex.Message); }
                 }
 
             }
@@ -258,18 +262,18 @@ namespace RALRENOR.Backend.Database
             queryBuilder.Append($"'{data.SecType?.Replace("'", "''")}',");
             queryBuilder.Append($"'{data.BarSize?.Replace("'", "''")}',");
             queryBuilder.Append($"'{data.DataType?.Replace("'", "''")}',");
-            queryBuilder.Append($"{data.Open},{data.High},{data.Low},{data.Close},{data.UnixTime},'{data.ByWhen.Value.ToString("yyyyMMdd HH:mm:ss")}','{data.ByWho?.Replace("'", "''")}','{data.CloseBarDateTime.Value.ToString("yyyyMMdd HH:mm:ss")}')");  // Assuming numeric fields don't need escaping
+            queryBuilder.Append(CultureInfo.InvariantCulture, $"{data.Open},{data.High},{data.Low},{data.Close},{data.UnixTime},'{data.ByWhen.Value.ToString("yyyyMMdd HH:mm:ss")}','{data.ByWho?.Replace("'", "''")}','{data.CloseBarDateTime.Value.ToString("yyyyMMdd HH:mm:ss")}')");  // Assuming numeric fields don't need escaping
         }
         private string addHistoDataToSqliteQuery(List<Models.HistoData> histData)
         {
             var queryBuilder = new StringBuilder($"INSERT OR REPLACE INTO HistoData (BarDateTime, Identifier,Cur,SecType,BarSize,DataType,[Open],[High],[Low],[Close],UnixTime,CloseBarDateTime) Values");
             if (histData.Count > 0)
             {
-                queryBuilder.Append($"('{histData[0].BarDateTime?.ToString("yyyy-MM-dd HH:mm:ss")}','{histData[0].Identifier.Replace("'", "''")}','{histData[0].Cur?.Replace("'", "''")}','{histData[0].SecType?.Replace("'", "''")}','{histData[0].BarSize?.Replace("'", "''")}','{histData[0].DataType?.Replace("'", "''")}',{histData[0].Open},{histData[0].High},{histData[0].Low},{histData[0].Close},{histData[0].UnixTime},'{histData[0].CloseBarDateTime.Value.ToString("yyyy-MM-dd HH:mm:ss")}')");
+                queryBuilder.Append(CultureInfo.InvariantCulture, $"('{histData[0].BarDateTime?.ToString("yyyy-MM-dd HH:mm:ss")}','{histData[0].Identifier.Replace("'", "''")}','{histData[0].Cur?.Replace("'", "''")}','{histData[0].SecType?.Replace("'", "''")}','{histData[0].BarSize?.Replace("'", "''")}','{histData[0].DataType?.Replace("'", "''")}',{histData[0].Open},{histData[0].High},{histData[0].Low},{histData[0].Close},{histData[0].UnixTime},'{histData[0].CloseBarDateTime.Value.ToString("yyyy-MM-dd HH:mm:ss")}')");
             }
             for (int i = 1; i < histData.Count; i++)
             {
-                queryBuilder.Append($",('{histData[i].BarDateTime?.ToString("yyyy-MM-dd HH:mm:ss")}','{histData[i].Identifier.Replace("'", "''")}','{histData[i].Cur?.Replace("'", "''")}','{histData[i].SecType?.Replace("'", "''")}','{histData[i].BarSize?.Replace("'", "''")}','{histData[i].DataType?.Replace("'", "''")}',{histData[i].Open},{histData[i].High},{histData[i].Low},{histData[i].Close},{histData[i].UnixTime},'{histData[i].CloseBarDateTime.Value.ToString("yyyy-MM-dd HH:mm:ss")}')");
+                queryBuilder.Append(CultureInfo.InvariantCulture, $",('{histData[i].BarDateTime?.ToString("yyyy-MM-dd HH:mm:ss")}','{histData[i].Identifier.Replace("'", "''")}','{histData[i].Cur?.Replace("'", "''")}','{histData[i].SecType?.Replace("'", "''")}','{histData[i].BarSize?.Replace("'", "''")}','{histData[i].DataType?.Replace("'", "''")}',{histData[i].Open},{histData[i].High},{histData[i].Low},{histData[i].Close},{histData[i].UnixTime},'{histData[i].CloseBarDateTime.Value.ToString("yyyy-MM-dd HH:mm:ss")}')");
             }
             return queryBuilder.ToString();
         }

@@ -43,9 +43,11 @@ namespace RALRENOR.Tests
             Setting.useLocalDb = true;
             Credentials.dbConnectionString = newDatabaseFile();
             int requestId;
+            System.Data.Common.DbConnection connection;
             using (var db = new ApplicationDbContext())
             {
                 db.Database.EnsureCreated();
+                connection = db.Database.GetDbConnection();
                 var request = new RequestAndStatistics
                 {
                     Identifier = "AAPL", Currency = "USD", Symbol = "AAPL", SecType = "STK", Increment = "1 hour", DataType = "TRADES",
@@ -57,6 +59,7 @@ namespace RALRENOR.Tests
                 db.SaveChanges();
                 requestId = request.Id;
             }
+            Assert.Equal(System.Data.ConnectionState.Closed, connection.State);
 
             using (var db = new ApplicationDbContext())
             {
@@ -78,9 +81,11 @@ namespace RALRENOR.Tests
         public void TheLocalContextWritesDatesAndTimesAsTextAndReadsThemBack()
         {
             Setting.localDbAddress = newDatabaseFile();
+            System.Data.Common.DbConnection localConnection;
             using (var db = new ApplicationDbContextLocal())
             {
                 db.Database.EnsureCreated();
+                localConnection = db.Database.GetDbConnection();
                 db.RequestAndStatistics.Add(new RequestAndStatistics
                 {
                     Identifier = "AAPL", FromDate = new DateOnly(2024, 1, 2), ToDate = new DateOnly(2024, 1, 31),
@@ -88,6 +93,7 @@ namespace RALRENOR.Tests
                 });
                 db.SaveChanges();
             }
+            Assert.Equal(System.Data.ConnectionState.Closed, localConnection.State);
 
             using (var connection = new SqliteConnection($"Data Source={Setting.localDbAddress}"))
             {
