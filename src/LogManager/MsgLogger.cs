@@ -89,8 +89,9 @@ public class FilePathMaker
         for (int i = 0; i < drives.Length; i++)
         {
             string drivePath = drives[i].Name;
-            // Reading VolumeLabel on a drive that is not ready can throw, which is not caught
-            // here.
+            // Reading VolumeLabel on a drive that is not ready throws, so such a drive is skipped.
+            if (!drives[i].IsReady)
+                continue;
             string? label = string.IsNullOrEmpty(drives[i].VolumeLabel) ? "No Label" : drives[i].VolumeLabel;
 
             if (possibleLabels.Contains(label))

@@ -26,7 +26,9 @@ namespace RALRENOR.Backend.Other
         //Hauptfunktion
         public List<RequestAndStatistics> addPrimaryExchange()
         {
-            addPrimaryExchangeTorequests();
+            // An empty list has nothing to look up.
+            if (_requestsInDatabse.Count > 0)
+                addPrimaryExchangeTorequests();
             return _requestsInDatabse;
         }
 
@@ -54,7 +56,7 @@ namespace RALRENOR.Backend.Other
         private string queryPrimaryExchange(List<object> queryParameters)
         {
             // Distinct keeps repeated symbol and currency pairs from adding the same OR clause
-            // twice. An empty request list throws when index 0 is read.
+            // twice. The request list is never empty here.
             List<(string Symbol, string Currency)> SymbolsAndCurrency = this._requestsInDatabse.Select(s => (s.Symbol, s.Currency)).Distinct().ToList();
             // A null symbol or currency is sent as an empty string, so it only matches rows that
             // store an empty string.

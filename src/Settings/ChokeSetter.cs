@@ -22,7 +22,7 @@ namespace RALRENOR.Backend.Settings
         {
             if (Setting.autoChoke)
             {
-                if ((Setting.choke - Setting.chokeStepSize) <= Setting.chokeMinSize)
+                if ((Setting.choke - Setting.chokeStepSize) < Setting.chokeMinSize)
                     return;
                 Setting.choke -= Setting.chokeStepSize;
             }

@@ -558,9 +558,9 @@ namespace RALRENOR.Backend.Tws
                 if (CurrentContract.wasPullSuccessful || (CurrentContract.ErrorMsg != null && (CurrentContract.ErrorMsg.ToLower().Contains("query returned no data") || CurrentContract.ErrorMsg.ToLower().Contains("no historical data query"))))
                 {
                     // The choke is lowered only after a success on the first try, once the success
-                    // counter passes its threshold and the lowered value would still be above
+                    // counter passes its threshold and the lowered value would not go below
                     // chokeMinSize.
-                    if (i == 0 && Setting.autoChoke && Setting.choke - Setting.chokeStepSize > Setting.chokeMinSize && Setting.SuccessfulPullCounter > Setting.reduceChokeAfterNSuccessfulPull)
+                    if (i == 0 && Setting.autoChoke && Setting.choke - Setting.chokeStepSize >= Setting.chokeMinSize && Setting.SuccessfulPullCounter > Setting.reduceChokeAfterNSuccessfulPull)
                     {
                         ChokeSetter.decreaseChoke();
                         MsgLogger.WriteLine($"new choke is :{Setting.choke}");

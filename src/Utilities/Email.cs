@@ -22,7 +22,7 @@ namespace RALRENOR.Backend.Utilities
 
             var response = await client.SendEmailAsync(msg);
             var status = response.IsSuccessStatusCode ? "succeeded" : "FAILED";
-            Debug.WriteLine("Email to {toEmail} {status}." + toEmail, status);
+            Debug.WriteLine($"Email to {toEmail} {status}.");
         }
 
         public static async Task SendSimpleEmail(string toEmail, string subject, string body)
@@ -33,19 +33,19 @@ namespace RALRENOR.Backend.Utilities
             var msg = MailHelper.CreateSingleEmail(from, to, subject, body, body);
             var response = await client.SendEmailAsync(msg);
             var status = response.IsSuccessStatusCode ? "succeeded" : "FAILED";
-            Debug.WriteLine("Email to {toEmail} {status}." + toEmail, status);
+            Debug.WriteLine($"Email to {toEmail} {status}.");
         }
         public static void SendEmail(string host, int port, string username, string password, string toEmail, string fromEmail, string subject, string body, bool enableSSL = true)
         {
             // Create the email message
-            var mail = new MailMessage(fromEmail, toEmail)
+            using var mail = new MailMessage(fromEmail, toEmail)
             {
                 Subject = subject,
                 Body = body
             };
 
             // Set up the SMTP client
-            var smtpClient = new SmtpClient()
+            using var smtpClient = new SmtpClient()
             {
                 Credentials = new NetworkCredential(username, password),
                 Host = host,

@@ -11,9 +11,10 @@ namespace RALRENOR.Backend.Utilities
     public class Exchange
     {
         /// <summary>
-        /// Shared across calls and replaced on each lookup, so concurrent addExchange calls can
-        /// overwrite each other's table.
+        /// Replaced on each lookup; one per thread, so concurrent addExchange calls on other threads
+        /// keep their own table.
         /// </summary>
+        [ThreadStatic]
         private static List<InstDesc> instDescs;
         /// <summary>
         /// Mutates the passed requests in place and returns the same list; the database is queried
@@ -25,8 +26,9 @@ namespace RALRENOR.Backend.Utilities
                                     || s.PrimaryExchange == "" || s.PrimaryExchange == null)
                                     .Any())
             {
+                using ApplicationDbContext ownContext = dbcontext == null ? new ApplicationDbContext() : null;
                 if(dbcontext == null)
-                    dbcontext = new ApplicationDbContext();
+                    dbcontext = ownContext;
                 // Must run before the loop because getExchange and getPrimaryExchange read
                 // instDescs.
                 fillInstDescs(fullRequests, dbcontext);
@@ -53,15 +55,15 @@ namespace RALRENOR.Backend.Utilities
         }
 
         /// <summary>
-        /// Builds one OR-joined query covering every non-option request with a blank Exchange; if
-        /// none qualify it selects the whole table.
+        /// Builds one OR-joined query covering every non-option request with a blank Exchange or
+        /// PrimaryExchange; if none qualify it selects the whole table.
         /// </summary>
         private static string makeInstDescQuery(List<FullRequest> fullRequests)
         {
             string query = "SELECT * FROM InstDesc";
             // Options never need a table lookup because getExchange assigns their exchange from
             // currency alone.
-            List<FullRequest> fullRequests1 = fullRequests.Where(s => s.SecType != "OPT" && (s.Exchange == null || s.Exchange == "")).ToList();
+            List<FullRequest> fullRequests1 = fullRequests.Where(s => s.SecType != "OPT" && (s.Exchange == null || s.Exchange == "" || s.PrimaryExchange == null || s.PrimaryExchange == "")).ToList();
             HashSet<string> hashSet = new HashSet<string>();
             if (fullRequests1.Count > 0)
             {

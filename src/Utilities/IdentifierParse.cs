@@ -48,7 +48,7 @@ namespace RALRENOR.Backend.Utilities
             {
                 try
                 {
-                    return Convert.ToDouble(Identifier.Split(' ')[Identifier.Split(' ').Length - 2]);
+                    return Convert.ToDouble(Identifier.Split(' ')[Identifier.Split(' ').Length - 2], CultureInfo.InvariantCulture);
                 }
                 catch(Exception) 
                 {

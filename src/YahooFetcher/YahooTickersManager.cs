@@ -37,7 +37,8 @@ namespace RALRENOR.Backend.YahooFetcher
         {
             var parameters = new List<object>();
             var query = makeQuery(parameters);
-            instDescs = dbContext.InstDesc.FromSqlRaw<InstDesc>(query, parameters.ToArray()).ToList();
+            // With no entries there is nothing to look up, and the query would end in a bare WHERE.
+            instDescs = histoDataPlus.Count > 0 ? dbContext.InstDesc.FromSqlRaw<InstDesc>(query, parameters.ToArray()).ToList() : new List<InstDesc>();
         }
 
         private string makeQuery(List<object> parameters)

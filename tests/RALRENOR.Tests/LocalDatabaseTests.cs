@@ -5,6 +5,7 @@ using RALRENOR.Backend.Models;
 using RALRENOR.Backend.Other;
 using RALRENOR.Backend.Settings;
 using RALRENOR.Backend.Utilities;
+using RALRENOR.Backend.YahooFetcher;
 using Xunit;
 
 namespace RALRENOR.Tests
@@ -147,12 +148,15 @@ namespace RALRENOR.Tests
             var result = new PrimaryExchangeAdder(db, requests).addPrimaryExchange();
 
             Assert.Equal(new[] { "NYSE", "TSE", null }, result.Select(s => s.PrimaryExchange));
+            Assert.Empty(new PrimaryExchangeAdder(db, new List<RequestAndStatistics>()).addPrimaryExchange());
         }
 
         [Fact]
         public void ExchangeFillsOnlyBlankExchangesByTypeCurrencyOrTheInstDescTable()
         {
-            using var db = localDatabaseWith(new InstDesc { ConId = 1, Symbol = "BRK B", Currency = "USD", Exchange = "NYSE ARCA", PrimExchange = "NYSE" });
+            using var db = localDatabaseWith(
+                new InstDesc { ConId = 1, Symbol = "BRK B", Currency = "USD", Exchange = "NYSE ARCA", PrimExchange = "NYSE" },
+                new InstDesc { ConId = 2, Symbol = "MSFT", Currency = "USD", Exchange = "NASDAQ", PrimExchange = "NASDAQ" });
             var requests = new List<FullRequest>
             {
                 new FullRequest { Identifier = "AAPL Mar15'24 150 Call", Symbol = "AAPL", SecType = "OPT", Currency = "USD" },
@@ -160,13 +164,28 @@ namespace RALRENOR.Tests
                 new FullRequest { Identifier = "EUR.USD", Symbol = "EUR", SecType = "CASH", Currency = "USD" },
                 new FullRequest { Identifier = "BRK B", Symbol = "BRK B", SecType = "STK", Currency = "USD" },
                 new FullRequest { Identifier = "BRK B", Symbol = "BRK B", SecType = "STK", Currency = "USD", Exchange = "ISLAND" },
-                new FullRequest { Identifier = "XYZ", Symbol = "XYZ", SecType = "STK", Currency = "USD" }
+                new FullRequest { Identifier = "XYZ", Symbol = "XYZ", SecType = "STK", Currency = "USD" },
+                new FullRequest { Identifier = "MSFT", Symbol = "MSFT", SecType = "STK", Currency = "USD", Exchange = "ISLAND" }
             };
 
             var result = Exchange.addExchange(requests, db);
 
-            Assert.Equal(new[] { "SMART", "CDE", "IDEALPRO", "NYSEARCA", "ISLAND", "SMART" }, result.Select(s => s.Exchange));
-            Assert.Equal(new[] { null, null, null, "NYSE", "NYSE", null }, result.Select(s => s.PrimaryExchange));
+            Assert.Equal(new[] { "SMART", "CDE", "IDEALPRO", "NYSEARCA", "ISLAND", "SMART", "ISLAND" }, result.Select(s => s.Exchange));
+            Assert.Equal(new[] { null, null, null, "NYSE", "NYSE", null, "NASDAQ" }, result.Select(s => s.PrimaryExchange));
+        }
+
+        [Fact]
+        public void YahooTickersComeFromTheInstDescRowsOfTheEntriesSymbolsAndCurrencies()
+        {
+            using var db = localDatabaseWith(
+                new InstDesc { ConId = 1, Symbol = "SHOP", Currency = "CAD", YahooTicker = "SHOP.TO" },
+                new InstDesc { ConId = 2, Symbol = "SHOP", Currency = "USD", YahooTicker = "SHOP" });
+
+            var manager = new YahooTickersManager(db, new List<HistoDataPlus> { new HistoDataPlus { ticker = "SHOP", Cur = "CAD" } });
+            var withoutEntries = new YahooTickersManager(db, new List<HistoDataPlus>());
+
+            Assert.Equal(("SHOP.TO", null), (manager.getYahooTicker("SHOP", "CAD"), manager.getYahooTicker("SHOP", "USD")));
+            Assert.Null(withoutEntries.getYahooTicker("SHOP", "CAD"));
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Text;
 using RALRENOR.Backend.Models;
 using RALRENOR.Backend.Pages.Dashboards;
@@ -40,11 +41,28 @@ namespace RALRENOR.Tests
             int raised = Setting.choke;
             ChokeSetter.decreaseChoke();
             ChokeSetter.decreaseChoke();
+            ChokeSetter.decreaseChoke();
             int lowered = Setting.choke;
             Setting.autoChoke = false;
             ChokeSetter.increaseChoke();
 
-            Assert.Equal((4000, 3500, 3500), (raised, lowered, Setting.choke));
+            Assert.Equal((4000, 3000, 3000), (raised, lowered, Setting.choke));
+        }
+
+        [Fact]
+        public void BusinessDaysAndStrikesReadTheSameUnderADayFirstCommaDecimalCulture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(new DateTime(2024, 7, 5), BussinesDays.Add(new DateTime(2024, 7, 3), 1));
+                Assert.Equal(152.5, IdentifierParse.getStrikeFromIdentifier("AAPL Jan15'24 152.5 Call"));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]
