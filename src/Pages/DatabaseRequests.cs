@@ -205,7 +205,8 @@ namespace RALRENOR.Backend.Pages
                 }
                 catch (Exception ex)
                 {
-                    Thread.Sleep((int)Setting.sleepSqlConnectionError * 1000); //sleep if there is a problem reading from data base
+                    MsgLogger.WriteLine("Reading requests failed: " + ex.Message);
+                    Thread.Sleep((int)(Setting.sleepSqlConnectionError * 1000)); //sleep if there is a problem reading from data base
                 }
             }
 

@@ -1,6 +1,7 @@
 using CommunityToolkit.WinUI;
 using Microsoft.UI.Xaml.Controls;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
@@ -46,7 +47,7 @@ namespace RALRENOR
         private ResetOpts resetOpt;
         private IbPortManager ibPortManager = new IbPortManager();
 
-        Queue<List<RequestAndStatistics>> databaseRequestsBatchQueue;
+        ConcurrentQueue<List<RequestAndStatistics>> databaseRequestsBatchQueue;
         private RequestAndStatisticTreater requestAndStatisticTreater;
 
         List<HistoData> histoDatasForDb = new List<HistoData>();
@@ -96,7 +97,7 @@ namespace RALRENOR
             // The date picker is filled before settings are loaded from file, so a saved value can
             // override this default.
             dpDefaultDateTimeStamp.Date = new DateTimeOffset(Setting.defaultDateTimeStamp);
-            databaseRequestsBatchQueue = new Queue<List<RequestAndStatistics>>();
+            databaseRequestsBatchQueue = new ConcurrentQueue<List<RequestAndStatistics>>();
             requestAndStatisticTreater = new RequestAndStatisticTreater();
             FileSettings fileSettings = new FileSettings();
             fileSettings.loadSettingsFromFile(this);
@@ -142,7 +143,7 @@ namespace RALRENOR
             {
                 CsvExporter csvExporter = new CsvExporter(dbContext, this);
                 // An empty path means nothing was exported, so no dialog is shown. Exceptions are
-                // reported as a hint to pull data first.
+                // reported with a hint to pull data first.
                 string filePath = await csvExporter.ExportHistoDataToCsvAsync("data.csv");
                 if (!string.IsNullOrEmpty(filePath))
                 {
@@ -158,7 +159,7 @@ namespace RALRENOR
             }
             catch (Exception ex)
             {
-                await addLog("Ensure you have pulled some data first");
+                await addLog($"Export failed: {ex.Message} Ensure you have pulled some data first");
             }
         }
         /// <summary>
@@ -334,7 +335,8 @@ namespace RALRENOR
             }
             catch (Exception ex)
             {
-                Thread.Sleep(Setting.sleepSecInExceptions * 1000);
+                MsgLogger.WriteLine(ex.ToString());
+                await Task.Delay(Setting.sleepSecInExceptions * 1000);
             }
         }
 
@@ -388,8 +390,8 @@ namespace RALRENOR
                     {
                         MsgLogger.WriteLine(ex.Message + ", Retrying...");
                         // The setting is in seconds, so 5 means a 5000 ms wait before looping
-                        // again.
-                        Thread.Sleep(Setting.sleepSecInExceptions * 1000);
+                        // again; the wait does not hold the UI thread.
+                        await Task.Delay(Setting.sleepSecInExceptions * 1000);
                         enableDisableBtnWhileException();
                     }
                 }
@@ -539,17 +541,17 @@ namespace RALRENOR
 
             List<RequestAndStatistics> requestsInDatabse = new List<RequestAndStatistics>();
             // The producer on another thread writes to databaseRequestsBatchQueue, which is read
-            // here.
+            // here; the queue is a concurrent one, so both sides may use it at once.
             while (requestsInDatabse.Count == 0 && CurrentContract.runStatus == "r")
             {
-                if (databaseRequestsBatchQueue.Count == 0)
+                if (!databaseRequestsBatchQueue.TryDequeue(out var batch))
                 {
                     Thread.Sleep(5000);
                     MsgLogger.WriteLine("no item in DatabaseRequestsBatchQueue");
                 }
                 else
                 {
-                    requestsInDatabse = databaseRequestsBatchQueue.Dequeue();
+                    requestsInDatabse = batch;
                 }
             }
             return requestsInDatabse;
@@ -591,6 +593,13 @@ namespace RALRENOR
                     });
                     break;
                 }
+                // While paused no batch is taken and no workstation client is made; the loop polls
+                // every 2 seconds until resume or stop.
+                if (CurrentContract.runStatus == "p")
+                {
+                    Thread.Sleep(2000);
+                    continue;
+                }
                 try
                 {
                     List<RequestAndStatistics> requestsInDatabse = getDataAsync();
@@ -610,12 +619,12 @@ namespace RALRENOR
                             btnRequestData.IsEnabled = true;
                             btnStop.IsEnabled = true;
                         });
-                        while (requestsInDatabse?.Count == 0)
+                        while (requestsInDatabse?.Count == 0 && CurrentContract.runStatus == "r")
                         {
                             // The setting is in minutes. For example, 2 gives 2 * 60 * 1000 =
-                            // 120000 ms.
+                            // 120000 ms. Then the next batch is waited for.
                             Thread.Sleep((int)(Setting.sleepWhenThereIsNoData * 60 * 1000));
-
+                            requestsInDatabse = getDataAsync();
                         }
                     }
                     else

@@ -89,8 +89,8 @@ namespace RALRENOR.Backend.Pages.Dashboards
                 ras.PullDuration?.ToString(),    
                 ras.DataPointperPull.ToString(),
                 ras.Progress.ToString(),
-                ras.ReqStartDate is DateTime rsd?rsd.ToString("dd MMM yy hh:mm:ss"):null,
-                ras.ReqEndDate is DateTime red ? red.ToString("dd MMM yy hh:mm:ss") : null,
+                ras.ReqStartDate is DateTime rsd?rsd.ToString("dd MMM yy HH:mm:ss"):null,
+                ras.ReqEndDate is DateTime red ? red.ToString("dd MMM yy HH:mm:ss") : null,
                 ras.HasError.ToString(),
                 ras.Error,
                 ras.UseHeadTimeStamp.ToString()

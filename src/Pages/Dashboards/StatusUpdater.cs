@@ -147,11 +147,10 @@ namespace RALRENOR.Backend.Pages.Dashboards
             {
                 CurrentDatabaseVolume = getDatabaseSizeOnDisk();
 
-                // Loads only the last 31 days of snapshots, so the 365-day figure below never
-                // finds a snapshot and shows "-".
-                List<DatabaseVol> databaseVols = db.DatabaseVol.Where(s => s.DateTime >= (DateTime.Now.AddDays(-31).Date)).ToList();
-                //update today's value
-                if (!databaseVols.Where(s => s.DateTime > DateTime.Now.Date).Any())
+                // Loads the last 366 days of snapshots, so the 365-day figure below can find one.
+                List<DatabaseVol> databaseVols = db.DatabaseVol.Where(s => s.DateTime >= (DateTime.Now.AddDays(-366).Date)).ToList();
+                //update today's value, unless the size could not be read (-1)
+                if (CurrentDatabaseVolume >= 0 && !databaseVols.Where(s => s.DateTime > DateTime.Now.Date).Any())
                 {
                     DatabaseVol todayVol = new DatabaseVol();
                     todayVol.dbVolume = CurrentDatabaseVolume;

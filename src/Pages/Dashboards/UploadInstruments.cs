@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using RALRENOR.Backend.Database;
+using RALRENOR.Backend.LogManager;
 using RALRENOR.Backend.Models;
 using Windows.Foundation;
 using Windows.Storage.Pickers;
@@ -168,10 +169,11 @@ namespace RALRENOR.Backend.Pages.Dashboards
             }
             catch (Exception ex)
             {
-                // A failure here is not rethrown, so upload never reaches its reset dialog.
-                // Thread.Sleep blocks the calling (UI) thread for the configured number of
-                // seconds.
-                Thread.Sleep(Settings.Setting.sleepSecInExceptions * 1000);
+                // Logged, and rethrown after the configured pause, which does not hold the UI
+                // thread, so upload offers its reset dialog.
+                MsgLogger.WriteLine(ex.ToString());
+                await Task.Delay(Settings.Setting.sleepSecInExceptions * 1000);
+                throw;
             }
         }
 
@@ -179,15 +181,6 @@ namespace RALRENOR.Backend.Pages.Dashboards
         {
             try
             {
-                if (!keepExisting)
-                {
-                    // These bulk deletes run at once in the database, bypassing the change
-                    // tracker, before a file is even picked. Cancelling the picker afterwards
-                    // still leaves both tables empty.
-                    await _dbContext.HistoData.ExecuteDeleteAsync();
-                    await _dbContext.RequestAndStatistics.ExecuteDeleteAsync();
-                }
-
                 FileOpenPicker fileOpenPicker = new FileOpenPicker
                 {
                     ViewMode = PickerViewMode.Thumbnail,
@@ -206,6 +199,15 @@ namespace RALRENOR.Backend.Pages.Dashboards
                 if (newPath != null)
                 {
                     List<RequestAndStatistics> requests = await RALRENOR.ApiCallers.UploadApi.uploadAsync(newPath, _dashboard);
+
+                    if (!keepExisting && requests.Count > 0)
+                    {
+                        // These bulk deletes run at once in the database, bypassing the change
+                        // tracker, only once the chosen file has given requests, so a cancelled
+                        // picker or a file that fails to parse leaves both tables as they were.
+                        await _dbContext.HistoData.ExecuteDeleteAsync();
+                        await _dbContext.RequestAndStatistics.ExecuteDeleteAsync();
+                    }
 
                     if (Settings.Setting.useLocalDb)
                     {

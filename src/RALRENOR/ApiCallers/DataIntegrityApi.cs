@@ -18,13 +18,13 @@ namespace RALRENOR.ApiCallers
         {
             string apiUrl = RALRENOR.Backend.Settings.Setting.servicesUrl + "/CleanData";
 
-            HttpClient client = await ServiceClient.create();
+            using HttpClient client = await ServiceClient.create();
 
             CleanDataObject output = new CleanDataObject();
             // This changes the caller's object, so saveToCloud stays set on it after the call.
             cleanDataObject.saveToCloud = !RALRENOR.Backend.Settings.Setting.useLocalDb;
 
-            HttpResponseMessage response = await client.PostAsJsonAsync(apiUrl, cleanDataObject);
+            using HttpResponseMessage response = await client.PostAsJsonAsync(apiUrl, cleanDataObject);
             if (response.IsSuccessStatusCode)
             {
                 // A literal null body makes output null here despite the declared return type.

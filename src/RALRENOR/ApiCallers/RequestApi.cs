@@ -21,10 +21,10 @@ namespace RALRENOR.ApiCallers
         {
             string apiUrl = Setting.servicesUrl + "/Requests?count=" + Setting.noOfFetch;
 
-            HttpClient client = await ServiceClient.create();
+            using HttpClient client = await ServiceClient.create();
 
             List<RequestAndStatistics> output = new List<RequestAndStatistics>();
-            HttpResponseMessage response = await client.GetAsync(apiUrl);
+            using HttpResponseMessage response = await client.GetAsync(apiUrl);
             if (response.IsSuccessStatusCode)
             {
                 List<RequestAndStatisticsDto> requests = await response.Content.ReadFromJsonAsync<List<RequestAndStatisticsDto>>();

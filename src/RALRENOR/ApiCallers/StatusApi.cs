@@ -17,9 +17,9 @@ namespace RALRENOR.ApiCallers
         {
             string apiUrl = RALRENOR.Backend.Settings.Setting.servicesUrl + "/Status";
 
-            HttpClient client = await ServiceClient.create();
+            using HttpClient client = await ServiceClient.create();
 
-            HttpResponseMessage response = await client.GetAsync(apiUrl);
+            using HttpResponseMessage response = await client.GetAsync(apiUrl);
             if (!response.IsSuccessStatusCode)
             {
                 string errorContent = await response.Content.ReadAsStringAsync();

@@ -20,9 +20,9 @@ namespace RALRENOR.ApiCallers
             string apiUrl = Setting.servicesUrl + "/Version";
             try
             {
-                HttpClient client = await ServiceClient.create();
+                using HttpClient client = await ServiceClient.create();
 
-                HttpResponseMessage response = await client.GetAsync(apiUrl);
+                using HttpResponseMessage response = await client.GetAsync(apiUrl);
                 if (!response.IsSuccessStatusCode)
                 {
                     MsgLogger.WriteLine(await response.Content.ReadAsStringAsync());

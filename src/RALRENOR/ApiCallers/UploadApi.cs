@@ -21,7 +21,7 @@ namespace RALRENOR.ApiCallers
         {
             string apiUrl = RALRENOR.Backend.Settings.Setting.servicesUrl + "/Upload";
 
-            HttpClient client = await ServiceClient.create();
+            using HttpClient client = await ServiceClient.create();
 
             List<RequestAndStatistics> output = new List<RequestAndStatistics>();
             using (var content = new MultipartFormDataContent())
@@ -29,7 +29,7 @@ namespace RALRENOR.ApiCallers
                 content.Add(new ByteArrayContent(await File.ReadAllBytesAsync(path)), "file", Path.GetFileName(path));
                 content.Add(new StringContent((!RALRENOR.Backend.Settings.Setting.useLocalDb).ToString()), "saveToCloud");
 
-                HttpResponseMessage response = await client.PostAsync(apiUrl, content);
+                using HttpResponseMessage response = await client.PostAsync(apiUrl, content);
                 if (response.IsSuccessStatusCode)
                 {
                     List<RequestAndStatisticsDto> requests = await response.Content.ReadFromJsonAsync<List<RequestAndStatisticsDto>>();
