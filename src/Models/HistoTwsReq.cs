@@ -97,7 +97,8 @@ namespace RALRENOR.Backend.Models
                 Contract.Currency = currency;
                 var dateOnIdf = mixedIdfSplitted[l - 3];
                 dateOnIdf = dateOnIdf.Replace("'", "+");
-                // The format's space also lets the day and month stand together, as in 15Jan'25.
+                // The format's space also lets the day and month stand together, as in 15Jan'25;
+                // a token that is no date throws.
                 Contract.LastTradeDateOrContractMonth = DateTime.ParseExact(dateOnIdf, dateFormat, CultureInfo.InvariantCulture, DateTimeStyles.AllowInnerWhite).ToString("yyyyMMdd");
                 // Right defaults to "C", so a last token that is neither put nor call is treated
                 // as a call.
