@@ -158,7 +158,7 @@ namespace RALRENOR.Backend.Database
 
 
                     var saveDataToDb = new SaveDataToDb(dashboard);
-                    string saveQuery = saveDataToDb.addHistoDataToSqlSeverQuery(cleanedBatch);
+                    string saveQuery = saveDataToDb.addHistoDataToSqlServerQuery(cleanedBatch);
                     
 
                     // The rows go in through one raw SQL statement; SaveChangesAsync afterwards

@@ -65,10 +65,10 @@ namespace RALRENOR.Backend.Database
                                 var histoData = _histoDatas2.Skip(j).Take(Setting.saveDataRemoteDbBatchSize).ToList();
                                 if (Setting.writeRemoteRequest2Local)
                                 {
-                                    using ApplicationDbContextLocal contextMssql = new ApplicationDbContextLocal();
+                                    using ApplicationDbContextLocal contextSqlite = new ApplicationDbContextLocal();
                                     string query2 = addHistoDataToSqliteQuery(histoData);
-                                    contextMssql.Database.ExecuteSqlRaw(query2);
-                                    await contextMssql.SaveChangesAsync();
+                                    contextSqlite.Database.ExecuteSqlRaw(query2);
+                                    await contextSqlite.SaveChangesAsync();
                                 }
                                 else
                                 {
@@ -208,12 +208,12 @@ namespace RALRENOR.Backend.Database
             }
             else
             {
-                query = addHistoDataToSqlSeverQuery(histData);
+                query = addHistoDataToSqlServerQuery(histData);
             }
 
             return query;
         }
-        public string addHistoDataToSqlSeverQuery(List<Models.HistoData> histData)
+        public string addHistoDataToSqlServerQuery(List<Models.HistoData> histData)
         {
             var queryBuilder = new StringBuilder();
             queryBuilder.Append("DECLARE @context VARBINARY(128); SET @context = CAST('MERGE_STATEMENT' AS VARBINARY(128)); SET CONTEXT_INFO @context;");

@@ -98,7 +98,7 @@ namespace RALRENOR.Backend.Settings
         string notificationEmail = Setting.notificationEmail;
         [JsonProperty]
         string logBaseDirectotyRemote = Setting.logBaseDirectotyRemote;
-        public string setting2Jason()
+        public string setting2Json()
         {
             string jsonString = JsonConvert.SerializeObject(this, Formatting.Indented);
             return jsonString;

@@ -17,7 +17,7 @@ namespace RALRENOR.Backend.Settings
         public void save2File()
         {
             FileSettings settings = new FileSettings();
-            string originalText = settings.setting2Jason();
+            string originalText = settings.setting2Json();
             byte[] encryptedBytes = EncryptionHelper.EncryptString(originalText, key, iv);
             File.WriteAllBytes(filePath, encryptedBytes);
         }
