@@ -24,7 +24,7 @@ namespace RALRENOR.Backend.Database
             dashboard = _dashboard;
             histoDataDuplicateId = new HistoDataDuplicateId();
         }
-        public async Task savedCachedHistoDate2Db(List<Models.HistoData> _histoDatas, List<Models.RequestAndStatistics> _requestAndStatistics)
+        public async Task saveCachedHistoData2Db(List<Models.HistoData> _histoDatas, List<Models.RequestAndStatistics> _requestAndStatistics)
         {
             List<Models.HistoData> histoDatas = new List<Models.HistoData>(_histoDatas);
             List<Models.RequestAndStatistics> requestAndStatistics = new List<Models.RequestAndStatistics>(_requestAndStatistics);

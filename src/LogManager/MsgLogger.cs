@@ -56,7 +56,7 @@ public class FilePathMaker
         return fileName;
     }
 
-    public static List<string> getListOfDrivers()
+    public static List<string> getListOfDrives()
     {
         List<string> drvs = new List<string>();
         // Any drive enumeration failure yields an empty or partial list instead of throwing.

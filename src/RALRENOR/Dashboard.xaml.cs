@@ -536,7 +536,7 @@ namespace RALRENOR
         /// arrives. It returns an empty list as soon as runStatus leaves "r", for example on pause
         /// or stop.
         /// </summary>
-        private List<RequestAndStatistics> getDataAsync()
+        private List<RequestAndStatistics> dequeueRequestsBatch()
         {
 
             List<RequestAndStatistics> requestsInDatabse = new List<RequestAndStatistics>();
@@ -602,7 +602,7 @@ namespace RALRENOR
                 }
                 try
                 {
-                    List<RequestAndStatistics> requestsInDatabse = getDataAsync();
+                    List<RequestAndStatistics> requestsInDatabse = dequeueRequestsBatch();
 
 
                     // Each batch restarts request ids from the same value.
@@ -624,7 +624,7 @@ namespace RALRENOR
                             // The setting is in minutes. For example, 2 gives 2 * 60 * 1000 =
                             // 120000 ms. Then the next batch is waited for.
                             Thread.Sleep((int)(Setting.sleepWhenThereIsNoData * 60 * 1000));
-                            requestsInDatabse = getDataAsync();
+                            requestsInDatabse = dequeueRequestsBatch();
                         }
                     }
                     else
@@ -657,7 +657,7 @@ namespace RALRENOR
                         {
                             try
                             {
-                                await savedCachedHistoDate2Db(histoDatas, requestStatistics);
+                                await saveCachedHistoData2Db(histoDatas, requestStatistics);
                                 Thread.Sleep((int)Setting.sleepAfterSqlQuery * 1000);
                                 break;
                             }
@@ -703,7 +703,7 @@ namespace RALRENOR
         /// HasError is derived only from whether Error is non-null. This overrides any value set
         /// earlier.
         /// </summary>
-        async Task savedCachedHistoDate2Db(List<HistoData> _histoDatas, List<RequestAndStatistics> _requestAndStatistics)
+        async Task saveCachedHistoData2Db(List<HistoData> _histoDatas, List<RequestAndStatistics> _requestAndStatistics)
         {
             for (int i = 0; i < _requestAndStatistics.Count; i++)
             {
@@ -716,7 +716,7 @@ namespace RALRENOR
                     _requestAndStatistics[i].HasError = false;
                 }
             }
-            await saveDataToDb.savedCachedHistoDate2Db(_histoDatas, _requestAndStatistics);
+            await saveDataToDb.saveCachedHistoData2Db(_histoDatas, _requestAndStatistics);
 
 
         }

@@ -36,7 +36,7 @@ namespace RALRENOR.Backend.Tws
         RequestAndStatistics _requestAndStatistic;
         Connect2Tws _connect2Tws;
         DateTime lastTwsConStatusUpdate;
-        static EWrapperImpl? testImpl;
+        static EWrapperImpl? wrapperImpl;
         bool shouldSkipRequest = false;
         /// <summary>
         /// Connects during construction and blocks until a connection attempt completes without
@@ -136,9 +136,9 @@ namespace RALRENOR.Backend.Tws
             while (!isConnected && TwsClientID <= 0 && safetyNumber < 5)
             {
                 safetyNumber++;
-                testImpl = new EWrapperImpl(Setting.maxNumberOfCachedDataInEwrapper);
-                clientSocket = testImpl.ClientSocket;
-                EReaderSignal readerSignal = testImpl.Signal;
+                wrapperImpl = new EWrapperImpl(Setting.maxNumberOfCachedDataInEwrapper);
+                clientSocket = wrapperImpl.ClientSocket;
+                EReaderSignal readerSignal = wrapperImpl.Signal;
                 // +PACEAPI asks TWS to delay requests that would exceed its pacing limits rather
                 // than reject them.
                 clientSocket.SetConnectOptions("+PACEAPI");
@@ -189,20 +189,20 @@ namespace RALRENOR.Backend.Tws
                     int safetyCounter = 0;
                     // Waits up to 5 × 5 s = 25 s for TWS to send a positive NextOrderId, which is
                     // taken as the sign that the handshake finished.
-                    while (testImpl.NextOrderId <= 0 && safetyCounter < 5)
+                    while (wrapperImpl.NextOrderId <= 0 && safetyCounter < 5)
                     {
                         safetyCounter++;
-                        MsgLogger.WriteLine($"Connection did not stablish, going to sleep for 5 s, nextOrderId: {testImpl.NextOrderId}");
+                        MsgLogger.WriteLine($"Connection did not stablish, going to sleep for 5 s, nextOrderId: {wrapperImpl.NextOrderId}");
                         Thread.Sleep(5000);
                         MsgLogger.WriteLine("sleep finished");
                     }
-                    if (testImpl.NextOrderId <= 0)
+                    if (wrapperImpl.NextOrderId <= 0)
                     {
                         MsgLogger.WriteLine($"Exception: NextOrderId is <=0");
                         throw new Exception($"Exception: NextOrderId is <=0");
                     }
 
-                    TwsClientID = testImpl.NextOrderId;
+                    TwsClientID = wrapperImpl.NextOrderId;
                     isConnected = connectionStatus();
                 }
                 catch (Exception ex)
@@ -529,7 +529,7 @@ namespace RALRENOR.Backend.Tws
                 MsgLogger.WriteLine("Error: " + CurrentContract.ErrorMsg);
                 CurrentContract.wasPullSuccessful = false;
                 CurrentContract.twsPulleds = new List<TwsPulled>();
-                testImpl.AddRequestDetails(requestId, requestAndStatistic.Identifier, contract.Currency, whatToShow, contract.SecType, barSizeSetting, (DateTime)requestAndStatistic.StepFromDate, (DateTime)requestAndStatistic.StepToDate);
+                wrapperImpl.AddRequestDetails(requestId, requestAndStatistic.Identifier, contract.Currency, whatToShow, contract.SecType, barSizeSetting, (DateTime)requestAndStatistic.StepFromDate, (DateTime)requestAndStatistic.StepToDate);
                 clientSocket.reqContractDetails(requestId, contract);
                 bool pullStatus = false;
                 int safitykCounter = 0;
@@ -548,9 +548,9 @@ namespace RALRENOR.Backend.Tws
                         MsgLogger.WriteLine("TWS did not return data, disconnet and connect in process.");
                         disconnect();
                         connect();
-                        // connect() builds a new EWrapperImpl in testImpl, so the request details
+                        // connect() builds a new EWrapperImpl in wrapperImpl, so the request details
                         // registered before the reconnect are gone and must be added again.
-                        testImpl.AddRequestDetails(requestId, requestAndStatistic.Identifier, contract.Currency, whatToShow, contract.SecType, barSizeSetting, (DateTime)requestAndStatistic.StepFromDate, (DateTime)requestAndStatistic.StepToDate);
+                        wrapperImpl.AddRequestDetails(requestId, requestAndStatistic.Identifier, contract.Currency, whatToShow, contract.SecType, barSizeSetting, (DateTime)requestAndStatistic.StepFromDate, (DateTime)requestAndStatistic.StepToDate);
                     }
                 }
                 // Besides real success, "no data" style answers also count as done, so an empty

@@ -110,13 +110,13 @@ namespace RALRENOR.Backend.Utilities
             }
             return double.Parse(doubleStr);
         }
-        public static decimal? String2Decimal(string doubleStr)
+        public static decimal? String2Decimal(string decimalStr)
         {
-            if (doubleStr == null || doubleStr == "")
+            if (decimalStr == null || decimalStr == "")
             {
                 return null;
             }
-            return decimal.Parse(doubleStr);
+            return decimal.Parse(decimalStr);
         }
     }
 }

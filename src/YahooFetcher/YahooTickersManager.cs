@@ -15,7 +15,7 @@ namespace RALRENOR.Backend.YahooFetcher
         {
             dbContext = _dbContext;
             histoDataPlus = _histoDataPlus;
-            fillSymbolTickerDict();
+            fillInstDescs();
         }
 
         public string getYahooTicker(string symbol, string currency)
@@ -33,7 +33,7 @@ namespace RALRENOR.Backend.YahooFetcher
         }
 
 
-        private void fillSymbolTickerDict()
+        private void fillInstDescs()
         {
             var parameters = new List<object>();
             var query = makeQuery(parameters);

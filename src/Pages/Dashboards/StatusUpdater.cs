@@ -175,31 +175,31 @@ namespace RALRENOR.Backend.Pages.Dashboards
         {
             DateTime startDate = DateTime.Now.AddDays(-noOfDays).Date;
             DateTime finishDate = DateTime.Now.AddDays(-noOfDays + 1).Date;
-            double? volumeChangeLastDay = databaseVols.Where(s => s.DateTime > startDate && s.DateTime < finishDate).FirstOrDefault()?.dbVolume;
+            double? snapshotVolume = databaseVols.Where(s => s.DateTime > startDate && s.DateTime < finishDate).FirstOrDefault()?.dbVolume;
             str = "-";
-            if (volumeChangeLastDay != null)
+            if (snapshotVolume != null)
             {
-                volumeChangeLastDay = Math.Round(volumeChangeLastDay.Value);
+                snapshotVolume = Math.Round(snapshotVolume.Value);
                 // Subtracts the old snapshot from the current size, e.g. 12.4 now and 12.0 then
                 // gives 0.4, times 100 gives 40.
-                double? VolumeIn_Mb_LastDay = (CurrentDatabaseVolume - volumeChangeLastDay) * 100;
+                double? VolumeIn_Mb_LastDay = (CurrentDatabaseVolume - snapshotVolume) * 100;
                 DateTime? stDate = databaseVols.Where(s => s.DateTime > startDate && s.DateTime < finishDate).FirstOrDefault()?.DateTime;
                 if (stDate != null)
                 {
                     double? VolumeIn_Mb_PerSec_LastDay = VolumeIn_Mb_LastDay / ((DateTime.Now - stDate.Value).TotalSeconds / (24.0 * 60 * 60));
                     VolumeIn_Mb_PerSec_LastDay = Math.Round(VolumeIn_Mb_PerSec_LastDay.Value * 1000);
-                    str = volumeChangeLastDay.ToString() + " GB";
+                    str = snapshotVolume.ToString() + " GB";
                 }
             }
         }
         /// <summary>
-        /// Returns used pages in GB (8 KB pages / 1024 / 1024), despite the MB variable name.
+        /// Returns used pages in GB (8 KB pages / 1024 / 1024).
         /// Returns -1 when the scalar cannot be read or cast; an empty result is DBNull and fails
         /// the decimal cast.
         /// </summary>
         public static float getDatabaseSizeOnDisk()
         {
-            float dbSizeMB = -1;
+            float dbSizeGB = -1;
             using (SqlConnection conn = new SqlConnection(Credentials.dbConnectionString))
             {
                 conn.Open();
@@ -212,14 +212,14 @@ namespace RALRENOR.Backend.Pages.Dashboards
                     {
                         // SUM over a decimal expression comes back as decimal, so it is unboxed to
                         // decimal before narrowing to float.
-                        dbSizeMB = (float)(decimal)cmd.ExecuteScalar();
+                        dbSizeGB = (float)(decimal)cmd.ExecuteScalar();
                     }
                     catch (Exception ex)
                     {
                         RALRENOR.Backend.LogManager.MsgLogger.WriteLine($"Error: {ex.Message}");
                     }
                 }
-                return dbSizeMB;
+                return dbSizeGB;
             }
         }
         /// <summary>
