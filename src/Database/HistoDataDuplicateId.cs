@@ -36,12 +36,12 @@ namespace RALRENOR.Backend.Database
         /// </summary>
         private List<HistoData> removeId(List<HistoData> HistoData)
         {
-            List<HistoData> r1 = new List<HistoData>();
+            List<HistoData> withoutIds = new List<HistoData>();
             for(int i = 0; i < HistoData.Count; i++)
             {
                 if(HistoData[i] != null)
                 {
-                    r1.Add(new HistoData()
+                    withoutIds.Add(new HistoData()
                     {
                         BarDateTime = HistoData[i].BarDateTime,
                         Identifier = HistoData[i].Identifier,
@@ -60,7 +60,7 @@ namespace RALRENOR.Backend.Database
                     });
                 }
             }
-            return r1;
+            return withoutIds;
         }
         /// <summary>
         /// Returns the keys of rows in this batch that already exist remotely. Any query failure

@@ -48,21 +48,21 @@ namespace RALRENOR.Backend.Database
                 {
                     return;
                 }
-                var _histoDatas2 = histoDataDuplicateId.clearHistoDataForDbIntegrity(histoDatas, contextLocal);
-                int indexOfLocalSqlFastInsert = 0;
+                var cleanedHistoDatas = histoDataDuplicateId.clearHistoDataForDbIntegrity(histoDatas, contextLocal);
+                int failedWrites = 0;
                 MsgLogger.WriteLine("Start to write items to Db");
                 contextLocal.NotSubbedAccount.AddRange(notSubbed);
                 int savedBatchCount = 0;
-                int indexOfLocalSqlFastInsertMax = 10;
-                if (_histoDatas2.Count > 0)
+                int maxTries = 10;
+                if (cleanedHistoDatas.Count > 0)
                 {
-                    for (int j = 0; j < _histoDatas2.Count; j = j + RALRENOR.Backend.Settings.Setting.saveDataRemoteDbBatchSize)
+                    for (int j = 0; j < cleanedHistoDatas.Count; j = j + RALRENOR.Backend.Settings.Setting.saveDataRemoteDbBatchSize)
                     {
-                        while (indexOfLocalSqlFastInsert < indexOfLocalSqlFastInsertMax)
+                        while (failedWrites < maxTries)
                         {
                             try
                             {
-                                var histoData = _histoDatas2.Skip(j).Take(Setting.saveDataRemoteDbBatchSize).ToList();
+                                var histoData = cleanedHistoDatas.Skip(j).Take(Setting.saveDataRemoteDbBatchSize).ToList();
                                 if (Setting.writeRemoteRequest2Local)
                                 {
                                     using ApplicationDbContextLocal contextSqlite = new ApplicationDbContextLocal();
@@ -83,20 +83,20 @@ namespace RALRENOR.Backend.Database
                             catch (Exception ev)
                             {
                                 dashboard.addLog($"Code 1, Writing Histo data error: {ev.Message} retrying...");
-                                _histoDatas2 = histoDataDuplicateId.clearHistoDataForDbIntegrity(histoDatas, contextLocal);
+                                cleanedHistoDatas = histoDataDuplicateId.clearHistoDataForDbIntegrity(histoDatas, contextLocal);
                                 MsgLogger.WriteLine(ev.Message);
                                 System.Threading.Thread.Sleep(1000);
-                                indexOfLocalSqlFastInsert++;
+                                failedWrites++;
                             }
                         }
                         System.Threading.Thread.Sleep(200);
                     }
                 }
                 /** save RequestAndStatistics (for Progress) and delete from Process table**/
-                if (_histoDatas2.Count == 0 || savedBatchCount == Math.Ceiling((double)_histoDatas2.Count / (double)RALRENOR.Backend.Settings.Setting.saveDataRemoteDbBatchSize))
+                if (cleanedHistoDatas.Count == 0 || savedBatchCount == Math.Ceiling((double)cleanedHistoDatas.Count / (double)RALRENOR.Backend.Settings.Setting.saveDataRemoteDbBatchSize))
                 {
                     int i = 0;
-                    while (i < indexOfLocalSqlFastInsertMax)
+                    while (i < maxTries)
                     {
                         try
                         {

@@ -34,18 +34,18 @@ namespace RALRENOR.Backend.Models
         /// right" yields the option fields. A null Identifier throws here.
         /// </summary>
         public HistoDataPlus ToHistDataplus() {
-            string[]s_i = this.Identifier.Split(' ');
+            string[] identifierParts = this.Identifier.Split(' ');
             HistoDataPlus histDatPlus = new HistoDataPlus() { ID = this.ID,  BarDateTime = this.BarDateTime, Identifier = this.Identifier, Cur = this.Cur, SecType = this.SecType, BarSize = this.BarSize, DataType = this.DataType, Open = this.Open, High = this.High, Low = this.Low, Close = this.Close, UnixTime = this.UnixTime, CloseBarDateTime = this.CloseBarDateTime  };
             // Three or fewer tokens leave strike, ticker, pOrC and expirationDate null. With four
             // or more, the last three are read as expiry, strike and right, and the rest joined
             // back as the ticker.
-            if (s_i.Length > 3) {
-                histDatPlus.strike = Convertor.String2Decimal(s_i[s_i.Length - 2]);
-                histDatPlus.ticker = String.Join(" ", s_i.Take(s_i.Length - 3));
+            if (identifierParts.Length > 3) {
+                histDatPlus.strike = Convertor.String2Decimal(identifierParts[identifierParts.Length - 2]);
+                histDatPlus.ticker = String.Join(" ", identifierParts.Take(identifierParts.Length - 3));
                 // The right is matched case-insensitively. Any value other than call or put
                 // becomes a space, not null.
-                histDatPlus.pOrC = s_i[s_i.Length - 1].ToLower() == "call" ? 'c' : s_i[s_i.Length - 1].ToLower() == "put" ? 'p' : ' ';
-                histDatPlus.expirationDate = Convertor.String2DateTime(s_i[s_i.Length - 3]);
+                histDatPlus.pOrC = identifierParts[identifierParts.Length - 1].ToLower() == "call" ? 'c' : identifierParts[identifierParts.Length - 1].ToLower() == "put" ? 'p' : ' ';
+                histDatPlus.expirationDate = Convertor.String2DateTime(identifierParts[identifierParts.Length - 3]);
             }
             return histDatPlus;
         }

@@ -163,8 +163,8 @@ namespace RALRENOR.Backend.Pages
                                     }
                                     else
                                     {
-                                        var query4 = makeQueryToReserveInstruments();
-                                        var readerResult = dbContext.Database.ExecuteSqlRaw(query4);
+                                        var reserveQuery = makeQueryToReserveInstruments();
+                                        var readerResult = dbContext.Database.ExecuteSqlRaw(reserveQuery);
                                     }
                                     dbContext.SaveChanges();
                                     transaction.Commit();
@@ -189,8 +189,8 @@ namespace RALRENOR.Backend.Pages
                             // left behind.
                             if (isThereNeedToPrimaryExchange(requestsInDatabse))
                             {
-                                PrimaryExchangeAdder pea = new PrimaryExchangeAdder(dbContext, requestsInDatabse);
-                                requestsInDatabse = pea.addPrimaryExchange();
+                                PrimaryExchangeAdder primaryExchangeAdder = new PrimaryExchangeAdder(dbContext, requestsInDatabse);
+                                requestsInDatabse = primaryExchangeAdder.addPrimaryExchange();
                             }
                         }
                     });

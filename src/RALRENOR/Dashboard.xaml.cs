@@ -51,7 +51,7 @@ namespace RALRENOR
         private RequestAndStatisticTreater requestAndStatisticTreater;
 
         List<HistoData> histoDatasForDb = new List<HistoData>();
-        List<RequestAndStatistics> requestsAnsStatisticsForDb = new List<RequestAndStatistics>();
+        List<RequestAndStatistics> requestsAndStatisticsForDb = new List<RequestAndStatistics>();
 
         private Connect2Tws _connect2Tws;
 
@@ -451,7 +451,7 @@ namespace RALRENOR
                     {
                         requestAndStatistic.Error = null;
                     }
-                    requestsAnsStatisticsForDb.Add(requestAndStatistic);
+                    requestsAndStatisticsForDb.Add(requestAndStatistic);
                 }
                 if (CurrentContract.runStatus == "s")
                 {
@@ -635,12 +635,12 @@ namespace RALRENOR
                     wasInitiallyValidRequestInDatabase = true;
                     // These are reset per batch because updateProcessedRequestsInDb and the
                     // auto-fetch cut-off append to them.
-                    requestsAnsStatisticsForDb = new List<RequestAndStatistics>();
+                    requestsAndStatisticsForDb = new List<RequestAndStatistics>();
                     histoDatasForDb = new List<HistoData>();
                     processRequestList(requestsInDatabse);
                     var histoDatas = new List<HistoData>(histoDatasForDb);
                     // The save uses a copy of the full fetched batch, not
-                    // requestsAnsStatisticsForDb. Both lists are copied so that the reset at the
+                    // requestsAndStatisticsForDb. Both lists are copied so that the reset at the
                     // top of the next batch cannot change what the background save writes.
                     var requestStatistics = new List<RequestAndStatistics>(requestsInDatabse);
                     MsgLogger.WriteLine("Operation to save to database started.*************************");
@@ -763,7 +763,7 @@ namespace RALRENOR
                                 for (int j = i + 1; j < requestsInDatabse.Count; j++)
                                 {
                                     requestsInDatabse[j].Progress = 0;
-                                    requestsAnsStatisticsForDb.Add(requestsInDatabse[j]);
+                                    requestsAndStatisticsForDb.Add(requestsInDatabse[j]);
                                 }
                                 CurrentContract.processedRows = i + 1;
                                 break;

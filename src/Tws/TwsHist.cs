@@ -532,10 +532,10 @@ namespace RALRENOR.Backend.Tws
                 wrapperImpl.AddRequestDetails(requestId, requestAndStatistic.Identifier, contract.Currency, whatToShow, contract.SecType, barSizeSetting, (DateTime)requestAndStatistic.StepFromDate, (DateTime)requestAndStatistic.StepToDate);
                 clientSocket.reqContractDetails(requestId, contract);
                 bool pullStatus = false;
-                int safitykCounter = 0;
-                while (pullStatus == false && safitykCounter < 5)
+                int safetyCounter = 0;
+                while (pullStatus == false && safetyCounter < 5)
                 {
-                    safitykCounter++;
+                    safetyCounter++;
                     contract.TradingClass = null;
                     clientSocket.reqHistoricalData(requestId, contract, endDateTimeStr, durationStr, barSizeSetting, whatToShow, userRTH, formatDate, keepUpToDate, chartOptions);
                     MsgLogger.WriteLine("symbol:" + contract.Symbol+", Error: " + CurrentContract.ErrorMsg);
@@ -615,19 +615,19 @@ namespace RALRENOR.Backend.Tws
                 // histoData.
                 if (CurrentContract.twsPulleds[i].reqId == reqId)
                 {
-                    HistoData tempH = new HistoData();
-                    tempH.Identifier = identifier;
-                    tempH.Cur = contract.Currency;
-                    tempH.SecType = contract.SecType;
-                    tempH.BarSize = barSizeSetting;
-                    tempH.DataType = whatToShow;
-                    tempH.BarDateTime = CurrentContract.twsPulleds[i].barDateTime;
-                    tempH.Open = CurrentContract.twsPulleds[i].Open;
-                    tempH.High = CurrentContract.twsPulleds[i].High;
-                    tempH.Low = CurrentContract.twsPulleds[i].Low;
-                    tempH.Close = CurrentContract.twsPulleds[i].Close;
-                    tempH.UnixTime = CurrentContract.twsPulleds[i].UnixTime;
-                    CurrentContract.histoData.Add(tempH);
+                    HistoData pulledBar = new HistoData();
+                    pulledBar.Identifier = identifier;
+                    pulledBar.Cur = contract.Currency;
+                    pulledBar.SecType = contract.SecType;
+                    pulledBar.BarSize = barSizeSetting;
+                    pulledBar.DataType = whatToShow;
+                    pulledBar.BarDateTime = CurrentContract.twsPulleds[i].barDateTime;
+                    pulledBar.Open = CurrentContract.twsPulleds[i].Open;
+                    pulledBar.High = CurrentContract.twsPulleds[i].High;
+                    pulledBar.Low = CurrentContract.twsPulleds[i].Low;
+                    pulledBar.Close = CurrentContract.twsPulleds[i].Close;
+                    pulledBar.UnixTime = CurrentContract.twsPulleds[i].UnixTime;
+                    CurrentContract.histoData.Add(pulledBar);
                 }
                 else
                 {

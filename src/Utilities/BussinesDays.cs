@@ -31,15 +31,15 @@ namespace RALRENOR.Backend.Utilities
             DateTime result = current;
             int direction = days < 0 ? -1 : 1;
 
-            int ii = 0;
-            while (ii != Math.Abs(days))
+            int workingDaysMoved = 0;
+            while (workingDaysMoved != Math.Abs(days))
             {
                 result = result.AddDays(direction);
                 if (!IsHoliday(result)
                     && result.DayOfWeek != DayOfWeek.Saturday
                     & result.DayOfWeek != DayOfWeek.Sunday)
                 {
-                    ii++;
+                    workingDaysMoved++;
                 }
             }
             return result;

@@ -63,23 +63,23 @@ namespace RALRENOR.Backend.Utilities
             string query = "SELECT * FROM InstDesc";
             // Options never need a table lookup because getExchange assigns their exchange from
             // currency alone.
-            List<FullRequest> fullRequests1 = fullRequests.Where(s => s.SecType != "OPT" && (s.Exchange == null || s.Exchange == "" || s.PrimaryExchange == null || s.PrimaryExchange == "")).ToList();
+            List<FullRequest> requestsToLookUp = fullRequests.Where(s => s.SecType != "OPT" && (s.Exchange == null || s.Exchange == "" || s.PrimaryExchange == null || s.PrimaryExchange == "")).ToList();
             HashSet<string> hashSet = new HashSet<string>();
-            if (fullRequests1.Count > 0)
+            if (requestsToLookUp.Count > 0)
             {
                 // Single quotes are doubled so tickers such as names with apostrophes stay inside
                 // the SQL literal.
-                query += " WHERE (Symbol = '" + IdentifierParse.getTickerFromIdentifier(fullRequests1[0].Identifier, fullRequests1[0].SecType).Replace("'", "''") + "' and Currency = '" + fullRequests1[0].Currency?.Replace("'", "''") + "') ";
-                hashSet.Add($"{fullRequests1[0].Identifier}-{fullRequests1[0].SecType}-{fullRequests1[0].Currency}");
+                query += " WHERE (Symbol = '" + IdentifierParse.getTickerFromIdentifier(requestsToLookUp[0].Identifier, requestsToLookUp[0].SecType).Replace("'", "''") + "' and Currency = '" + requestsToLookUp[0].Currency?.Replace("'", "''") + "') ";
+                hashSet.Add($"{requestsToLookUp[0].Identifier}-{requestsToLookUp[0].SecType}-{requestsToLookUp[0].Currency}");
             }
-            for (int i = 1; i < fullRequests1.Count; i++)
+            for (int i = 1; i < requestsToLookUp.Count; i++)
             {
                 // Identifier, type and currency form the key, so duplicate requests add only one
                 // condition.
-                if (hashSet.Add($"{fullRequests1[i].Identifier}-{fullRequests1[i].SecType}-{fullRequests1[i].Currency}"))
+                if (hashSet.Add($"{requestsToLookUp[i].Identifier}-{requestsToLookUp[i].SecType}-{requestsToLookUp[i].Currency}"))
                 {
-                    query += " OR (Symbol = '"+ IdentifierParse.getTickerFromIdentifier(fullRequests1[i].Identifier, fullRequests1[i].SecType).Replace("'", "''") 
-                        +"' and Currency = '" + fullRequests1[i].Currency?.Replace("'", "''") + "') ";
+                    query += " OR (Symbol = '"+ IdentifierParse.getTickerFromIdentifier(requestsToLookUp[i].Identifier, requestsToLookUp[i].SecType).Replace("'", "''") 
+                        +"' and Currency = '" + requestsToLookUp[i].Currency?.Replace("'", "''") + "') ";
                 }
             }
 

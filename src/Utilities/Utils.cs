@@ -81,9 +81,9 @@ namespace RALRENOR.Backend.Utilities
         /// Unlike the overload above, this resets the count on every day with data, so it returns
         /// only the trailing run of missed weekdays.
         /// </summary>
-        public static int countNumberOfMissedDays(RequestAndStatistics requestAndStatistics, List<HistoDataPlus> hitoDatas)
+        public static int countNumberOfMissedDays(RequestAndStatistics requestAndStatistics, List<HistoDataPlus> histoDatas)
         {
-            List<DateOnly> hasData = hitoDatas.Select(s => DateOnly.FromDateTime((DateTime)s.BarDateTime)).Distinct().OrderBy(s => s).ToList();
+            List<DateOnly> hasData = histoDatas.Select(s => DateOnly.FromDateTime((DateTime)s.BarDateTime)).Distinct().OrderBy(s => s).ToList();
             int totalDays = requestAndStatistics.ToDate.Value.DayNumber - requestAndStatistics.FromDate.Value.DayNumber;
             int missedCount = 0;
             for (int i = 0; i < totalDays + 1; i++)

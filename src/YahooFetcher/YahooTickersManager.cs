@@ -20,10 +20,10 @@ namespace RALRENOR.Backend.YahooFetcher
 
         public string getYahooTicker(string symbol, string currency)
         {
-            var i = instDescs.Where(s => s.Symbol == symbol).Where(s => s.Currency == currency).FirstOrDefault();
-            if (i != null)
+            var instDesc = instDescs.Where(s => s.Symbol == symbol).Where(s => s.Currency == currency).FirstOrDefault();
+            if (instDesc != null)
             {
-                return i.YahooTicker;
+                return instDesc.YahooTicker;
             }
             else
             {

@@ -110,7 +110,7 @@ namespace RALRENOR.Backend.Pages.Dashboards
             int? prioritizeLevel = prioritizeMode2PrioritizeLevel(prioritizeMode);
 
             //get request and their statistics
-            int inT = 0;
+            int inTotal = 0;
 
             int marketData = 0, fetchExhausted = 0;
             int processed = 0;
@@ -135,10 +135,10 @@ namespace RALRENOR.Backend.Pages.Dashboards
                 // Computed but not part of the returned tuple.
                 fetchExhausted = db.RequestAndStatistics.AsQueryable().Where(s => s.NoOfRetry != null && s.NoOfRetry > Setting.retryNo && (s.LTD == null || s.LTD > delayedExipiry)).Count();
                 marketData = db.RequestAndStatistics.AsQueryable().Where(s => s.NoOfRetry != null && (s.LTD == null || s.LTD > delayedExipiry)).Count();
-                inT = db.RequestAndStatistics.AsQueryable().Where(s => s.LTD == null || s.LTD > delayedExipiry).Count();
+                inTotal = db.RequestAndStatistics.AsQueryable().Where(s => s.LTD == null || s.LTD > delayedExipiry).Count();
             }
 
-            return (processed, inT);
+            return (processed, inTotal);
         }
 
         public static void updateVolume()

@@ -134,12 +134,12 @@ namespace RALRENOR.Backend.Pages.Dashboards
         /// Splits on commas and removes all spaces, e.g. "USD, CAD" gives [USD, CAD]. Empty pieces
         /// from ",," are kept, and null or empty text gives an empty list.
         /// </summary>
-        List<string> text2List(string textt)
+        List<string> text2List(string text)
         {
             List<string> returnVal = new List<string>();
-            if (textt != null && !String.IsNullOrEmpty(textt))
+            if (text != null && !String.IsNullOrEmpty(text))
             {
-                returnVal.AddRange(textt.Split(',').Select(s => s.Replace(" ", "")).ToList());
+                returnVal.AddRange(text.Split(',').Select(s => s.Replace(" ", "")).ToList());
             }
             return returnVal;
         }
