@@ -30,7 +30,7 @@ namespace RALRENOR.Backend.DataIntegrity
             {
                 return requestAndStatistic;
             }
-            var expectedNoOfHistoricalRecords = MissedPoints.countNoOfPoints((DateTime)fromDate, (DateTime)toDate, originalRequestAndStatistic.Currency, originalRequestAndStatistic.Increment);
+            var expectedNoOfHistoricalRecords = MissedPoints.countNoOfPoints((DateTime)fromDate, toDate, originalRequestAndStatistic.Currency, originalRequestAndStatistic.Increment);
             // Despite its name this is true while retries remain: NoOfRetry at or below retryNo. A
             // null NoOfRetry counts as no retries yet, so a first request may retry here.
             var isMaxRetryReached = ((requestAndStatistic.NoOfRetry ?? 0) <= Settings.Setting.retryNo);

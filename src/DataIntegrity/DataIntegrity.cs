@@ -252,8 +252,8 @@ namespace RALRENOR.Backend.DataIntegrity
             if (((barSize == "1 secs") && 
                 (endDate - startDate).TotalHours < 24) && 
                 (
-                    (startDate.DayOfWeek - DayOfWeek.Saturday) != 0 &&
-                    (startDate.DayOfWeek - DayOfWeek.Sunday) != 0
+                    startDate.DayOfWeek != DayOfWeek.Saturday &&
+                    startDate.DayOfWeek != DayOfWeek.Sunday
                 ) &&
                 ( !Holidays.isHoliday(currency, startDate))
             )
@@ -261,13 +261,9 @@ namespace RALRENOR.Backend.DataIntegrity
                 return (int)((endDate - startDate).TotalSeconds);
             }
 
-            var noOfWorkingDays = 0;
-            noOfWorkingDays = countWorkingDays(startDate, endDate, currency);
+            var noOfWorkingDays = countWorkingDays(startDate, endDate, currency);
 
-            var dayCovers =
-                barSizeNoOfPointsInDay.TryGetValue(barSize, out var dayCover);
-
-            if (dayCovers)
+            if (barSizeNoOfPointsInDay.TryGetValue(barSize, out var dayCover))
             {
                 return noOfWorkingDays * dayCover;
             }

@@ -222,7 +222,7 @@ public class ApplicationDbContextRemote : DbContext
     protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
     {
         string connectionString = DbUtil.makeConnectionString(Setting.remoteDbUserName, Setting.remoteDbPassword);
-        optionsBuilder.UseSqlServer(DbUtil.makeConnectionString(Setting.remoteDbUserName, Setting.remoteDbPassword), sqlOptions =>
+        optionsBuilder.UseSqlServer(connectionString, sqlOptions =>
         {
             // Same retry and 60-second timeout rules as the shared context.
             sqlOptions.EnableRetryOnFailure(maxRetryCount: 3, maxRetryDelay: TimeSpan.FromSeconds(30),

@@ -23,11 +23,9 @@ namespace RALRENOR.Backend.Database
         /// </summary>
         public void pullInsdescFromRemote()
         {
-            string msg = "";
             try
             {
                 pullInstDescData();
-                msg = "";
                 dashboard.addLog("InstDesc transferred succesfully");
 
             }

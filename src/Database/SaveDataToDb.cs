@@ -105,13 +105,13 @@ namespace RALRENOR.Backend.Database
                             string msg = "";
                             if (RALRENOR.Backend.Settings.Setting.writeTotalWirttenToDbToday)
                             {
-                                int totalSaved = contextLocal.RequestAndStatistics.Where(s => s.ByWho == RALRENOR.Backend.Settings.Setting.dbUserName && s.Progress == (double)100).Count();
+                                int totalSaved = contextLocal.RequestAndStatistics.Where(s => s.ByWho == RALRENOR.Backend.Settings.Setting.dbUserName && s.Progress == 100).Count();
                                 msg = $" Total written by user: {totalSaved}";
                             }
                             RALRENOR.Backend.Pages.Dashboards.StatusUpdater.processedInThisSession += histoDatas.Count();
                             if (requestAndStatistics.Count() > 0)
                             {
-                                var failedNo = requestAndStatistics.Where(s => s.Progress == (double)100 || s.NoOfRetry >= RALRENOR.Backend.Settings.Setting.retryNo).Count();
+                                var failedNo = requestAndStatistics.Where(s => s.Progress == 100 || s.NoOfRetry >= RALRENOR.Backend.Settings.Setting.retryNo).Count();
                                 dashboard.addLog($"{requestAndStatistics.Count()} requests processed successfully   ({failedNo} completed), and {histoDatas.Count()} histoData wrote to the database successfully.{msg}");
                             }
                             else if (Models.CurrentContract.ErrorMsg != null && RALRENOR.Backend.Models.CurrentContract.ErrorMsg.Contains("Code: 366"))

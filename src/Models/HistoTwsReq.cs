@@ -83,8 +83,7 @@ namespace RALRENOR.Backend.Models
         /// </summary>
         private void fillContract()
         {
-                var mixedIdf = identifier;
-                var mixedIdfSplitted = mixedIdf.Split(" ");
+                var mixedIdfSplitted = identifier.Split(" ");
                 var l = mixedIdfSplitted.Length;
                 Contract = new Contract();
                 Contract.Symbol = mixedIdfSplitted[0];

@@ -164,7 +164,7 @@ namespace RALRENOR.Backend.Pages
                                     else
                                     {
                                         var reserveQuery = makeQueryToReserveInstruments();
-                                        var readerResult = dbContext.Database.ExecuteSqlRaw(reserveQuery);
+                                        dbContext.Database.ExecuteSqlRaw(reserveQuery);
                                     }
                                     dbContext.SaveChanges();
                                     transaction.Commit();

@@ -218,8 +218,7 @@ namespace RALRENOR.Backend.Tws
                     dashboard.addLog("Connection to TWS can not stablish. restarting TWS may help");
                 }
             }
-            bool connectionStaus = connectionStatus();
-            return connectionStaus;
+            return connectionStatus();
         }
         void timelyResetTwsConnection()
         {
@@ -344,7 +343,7 @@ namespace RALRENOR.Backend.Tws
             // on a later pass.
             if (numberOfSteps > Setting.maxNumberOfCallsBeforeSaving / barCoefficient)
             {
-                numberOfSteps = (int)Math.Ceiling((double)(Setting.maxNumberOfCallsBeforeSaving / barCoefficient));
+                numberOfSteps = (int)Math.Ceiling(Setting.maxNumberOfCallsBeforeSaving / barCoefficient);
                 endDataTime = startDateTime.AddSeconds(numberOfSteps * durationInSeconds);
                 partiallyPull = true;
             }
@@ -481,7 +480,7 @@ namespace RALRENOR.Backend.Tws
                 // duration, step 2 ends two days before endDataTime and starts three days before.
                 // Only the local copy is shifted, so every step measures from the caller's
                 // original end.
-                endDataTime = endDataTime.AddSeconds((double)(-step * durationInSeconds));
+                endDataTime = endDataTime.AddSeconds(-step * durationInSeconds);
                 string endDateTimeStr = endDataTime.ToString("yyyMMdd-HH:mm:ss");
                 fromDate = endDataTime.AddSeconds(-durationInSeconds);
                 getHistoricalFromTws(contract, endDateTimeStr, durationStr, barSizeSetting, whatToShow, userRTH, formatDate, keepUpToDate, chartOptions, requestAndStatistic);
@@ -705,7 +704,7 @@ namespace RALRENOR.Backend.Tws
 
         private void handleAmbigious(ref Contract contract)
         {
-            if (CurrentContract.ErrorMsg != null && CurrentContract.ErrorMsg != null && CurrentContract.ErrorMsg.ToLower().Contains("is ambiguous"))
+            if (CurrentContract.ErrorMsg != null && CurrentContract.ErrorMsg.ToLower().Contains("is ambiguous"))
             {
                 contract.TradingClass = contract.Symbol;
             }

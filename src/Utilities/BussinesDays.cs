@@ -25,7 +25,6 @@ namespace RALRENOR.Backend.Utilities
 
         public static DateTime Add(DateTime current, int days)
         {
-            string fileName = Directory.GetCurrentDirectory();
             holidays = getHolidays();
 
             DateTime result = current;

@@ -55,7 +55,7 @@ namespace RALRENOR.Backend.Pages.Dashboards
             // A FromDate is set only for years after 2000; anything else clears it.
             if (startDate is DateTime date && date.Year > 2000)
             {
-                query += "FromDate = '" + ((DateTime)startDate).ToString("yyyy-MM-dd") + "', ";
+                query += "FromDate = '" + date.ToString("yyyy-MM-dd") + "', ";
             }
             else
             {

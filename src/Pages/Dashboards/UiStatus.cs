@@ -20,9 +20,6 @@ namespace RALRENOR.Backend.Pages.Dashboards
         {
             dashboard.pgbStatus.Value = StatusUpdater.pgbStatus;
             dashboard.lblProcessed.Text = StatusUpdater.lblProcessed;
-
-            dashboard.pgbStatus.Value = StatusUpdater.pgbStatus;
-            dashboard.lblProcessed.Text = StatusUpdater.lblProcessed;
             dashboard.lblTotalRequests.Text = StatusUpdater.lblTotalRequests;
             dashboard.lblInQueue.Text = StatusUpdater.lblInQueue;
             dashboard.lblProcessedInThisSession.Text = StatusUpdater.lblProcessedInThisSession;
